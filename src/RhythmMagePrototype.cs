@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using TheHitOrDie;
 
 /// <summary>
 /// Saved beatmap container. Version 2 uses normalized coordinates and strictly ordered event times.
@@ -716,7 +717,7 @@ public sealed class RhythmMagePrototype : MonoBehaviour
             : !ui.IsDefeatSequenceAnimating))
         {
             resultShown = true;
-            GameLogic.gameState = GameState.Pause;
+            GameLogic.gameState = GameState.Paused;
             ui.ShowResults(session.Result, false);
             audioManager?.PlayResult(session.Result.Won);
         }
@@ -936,7 +937,7 @@ public sealed class RhythmMagePrototype : MonoBehaviour
         // Marking results as shown blocks pausing and the results check in Update. ready stays
         // false, so no simulation runs.
         resultShown = true;
-        GameLogic.gameState = GameState.Pause;
+        GameLogic.gameState = GameState.Paused;
         ui.ShowResults(new RhythmRunResult { Reason = reason }, true);
         audioManager?.PlayResult(false);
         Debug.LogError(reason, this);
@@ -974,7 +975,7 @@ public sealed class RhythmMagePrototype : MonoBehaviour
             musicSource.Pause();
         }
         Time.timeScale = 0f;
-        GameLogic.gameState = GameState.Pause;
+        GameLogic.gameState = GameState.Paused;
         ui.ShowPause(true);
         audioManager?.SetPaused(true);
     }
