@@ -41,11 +41,14 @@ public static class Scenes
         ui.gameplayDimmingOverlay.color = new Color(0f, 0f, 0f, 0f);
 
         BuildBattle(Fill(stage, "Cathedral - battle").transform, battle);
-        BuildMenu(Fill(stage, "ECHOES - main menu").transform);
-        BuildPause(Fill(stage, "Pause - timing calibration").transform);
-        BuildResults(Fill(stage, "Run complete").transform);
+        foreach (Transform root in new[] { Fill(stage, "ECHOES - main menu").transform, Fill(stage, "Pause - timing calibration").transform, Fill(stage, "Run complete").transform })
+        {
+            if (root.name == "ECHOES - main menu") BuildMenu(root); else if (root.name == "Run complete") BuildResults(root); else BuildPause(root);
+            foreach (Button button in root.GetComponentsInChildren<Button>(true)) button.gameObject.AddComponent<ArcaneHUDControlFeedback>();
+        }
         ui.concertCaption = Text(stage, "Concert caption", 960f, 540f, 1200f, 120f);
         Fill(stage, "Scene transition vignette", typeof(SceneTransitionVignette));
+        BuildAudio(canvasRect, stage);
 
         new GameObject("EventSystem", typeof(EventSystem));
     }
@@ -73,7 +76,11 @@ public static class Scenes
         Text(root, "Ward", 220f, 60f, 360f, 40f);
         Text(root, "Section - casting", 960f, 980f, 600f, 40f);
         Text(root, "Rune guidance", 960f, 1020f, 600f, 40f);
-        Text(root, "Object judgement - authoritative", 960f, 300f, 500f, 60f);
+        TMP_Text objectJudgement = Text(root, "Object judgement - authoritative", 960f, 300f, 500f, 60f);
+        ArcaneHUDJudgementBadge badge = objectJudgement.gameObject.AddComponent<ArcaneHUDJudgementBadge>();
+        Serialize(badge, "source", objectJudgement);
+        Serialize(badge, "plate", Fill(objectJudgement.transform, "Plate", typeof(Image)).GetComponent<Image>());
+        Serialize(badge, "frame", Fill(objectJudgement.transform, "Frame", typeof(Image)).GetComponent<Image>());
         Text(root, "Judgement", 960f, 360f, 500f, 50f);
         Text(root, "Ward damage - capped feedback", 220f, 140f, 300f, 40f);
         Text(root, "Track remaining", 1700f, 1040f, 300f, 40f);
@@ -104,7 +111,7 @@ public static class Scenes
 
     private static void BuildPause(Transform root)
     {
-        Node(root, "Pause circle", 960f, 500f, 420f, 420f, typeof(Image));
+        Node(root, "Pause circle", 960f, 500f, 420f, 420f, typeof(RhythmSpriteImage)).GetComponent<RhythmSpriteImage>().fallbackShape = RhythmSpriteImage.FallbackShape.Ring;
         Text(root, "Pause title", 960f, 360f, 400f, 60f);
         Label(Control(root, "Resume", 960f, 500f, 260f, 70f), "RESUME");
         Label(Control(root, "Return to menu", 960f, 600f, 260f, 70f), "RETURN TO MENU");
@@ -113,13 +120,60 @@ public static class Scenes
 
     private static void BuildResults(Transform root)
     {
-        Node(root, "Heat - statistics well", 960f, 480f, 560f, 560f, typeof(Image));
+        Node(root, "Heat - statistics well", 960f, 480f, 560f, 560f, typeof(RhythmSpriteImage)).GetComponent<RhythmSpriteImage>().fallbackShape = RhythmSpriteImage.FallbackShape.BorderedDisc;
         Text(root, "Results title", 960f, 280f, 600f, 60f);
         Text(root, "Results reason", 960f, 360f, 900f, 60f);
         Text(root, "Run statistics", 960f, 520f, 520f, 240f);
         Label(Control(root, "Play again", 780f, 880f, 300f, 80f), "PLAY AGAIN");
         Label(Control(root, "Return to menu", 1140f, 880f, 300f, 80f), "RETURN TO MENU");
     }
+
+    /// <summary>The audio manager under the canvas, its voices and a silent clip named after each clip field.</summary>
+    private static void BuildAudio(Transform canvas, Transform stage)
+    {
+        var audio = new GameObject("Audio", typeof(RhythmAudioManager), typeof(RhythmUIAudioBindings));
+        audio.transform.SetParent(canvas, false);
+        RhythmAudioManager manager = audio.GetComponent<RhythmAudioManager>();
+        foreach (FieldInfo field in typeof(RhythmAudioManager).GetFields())
+            if (field.FieldType == typeof(AudioClip))
+                field.SetValue(manager, Clip(field.Name, field.Name == "menuLoop" ? 60f : 1f));
+        Serialize(manager, "effectsVoices", Voices(audio.transform, "Effects voice", 8));
+        Serialize(manager, "uiVoices", Voices(audio.transform, "UI voice", 4));
+        Serialize(manager, "menuMusicSource", Voices(audio.transform, "Menu music", 1)[0]);
+        Serialize(manager, "sliderTrackingSource", Voices(audio.transform, "Slider tracking", 1)[0]);
+
+        Transform menu = stage.Find("ECHOES - main menu"), pause = stage.Find("Pause - timing calibration"), results = stage.Find("Run complete");
+        Serialize(audio.GetComponent<RhythmUIAudioBindings>(), "buttons", new[]
+        {
+            Binding(menu, "Track - Break the line", RhythmUIAudioAction.SongSelect),
+            Binding(menu, "Track - Scorcher", RhythmUIAudioAction.SongSelect),
+            Binding(menu, "Begin the ritual", RhythmUIAudioAction.Click),
+            Binding(menu, "Audio volume control/Volume toggle", RhythmUIAudioAction.Click),
+            Binding(pause, "Resume", RhythmUIAudioAction.Click),
+            Binding(pause, "Return to menu", RhythmUIAudioAction.Back),
+            Binding(results, "Play again", RhythmUIAudioAction.Click),
+            Binding(results, "Return to menu", RhythmUIAudioAction.Back),
+        });
+        GameObject slider = menu.Find("Audio volume control/Volume popout/Master volume slider").gameObject;
+        Serialize(slider.AddComponent<RhythmUISliderAudio>(), "audioManager", manager);
+        Transform play = menu.Find("Begin the ritual");
+        Serialize(Node(play, "Spectrum", 960f, 470f, 420f, 420f, typeof(MenuSpectrumGraphic)).GetComponent<MenuSpectrumGraphic>(), "audioManager", manager);
+    }
+
+    private static AudioSource[] Voices(Transform parent, string name, int count)
+    {
+        var voices = new AudioSource[count];
+        for (int i = 0; i < count; i++)
+        {
+            var voice = new GameObject(count > 1 ? name + " " + i : name, typeof(AudioSource));
+            voice.transform.SetParent(parent, false);
+            voices[i] = voice.GetComponent<AudioSource>();
+        }
+        return voices;
+    }
+
+    private static RhythmUIAudioBindings.Binding Binding(Transform root, string path, RhythmUIAudioAction action)
+        => new RhythmUIAudioBindings.Binding { button = root.Find(path).GetComponent<Button>(), activation = action };
 
     private static RhythmNoteView NoteView(Transform parent, string name)
     {

@@ -30,61 +30,53 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        private double startDsp = double.NaN;
-        private int pausedAt = -1;
+        private double scheduledAt = double.NaN;
+        private int startSample, pausedAt = -1;
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public int priority { get; set; } = 128;
 
-        private int Frequency => clip != null ? clip.frequency : 0;
+        private bool Started => !double.IsNaN(scheduledAt);
 
         /// <summary>Playing, or scheduled to play, and not yet at the clip's end (unless it loops).</summary>
-        public bool isPlaying
-        {
-            get
-            {
-                if (double.IsNaN(startDsp) || pausedAt >= 0 || clip == null) return false;
-                if (loop) return true;
-                return AudioSettings.dspTime - startDsp < clip.length;
-            }
-        }
+        public bool isPlaying => Started && pausedAt < 0 && clip != null && (loop || Position() < clip.samples);
 
+        /// <summary>The play position; setting it while stopped sets where the next Play starts.</summary>
         public int timeSamples
         {
             get
             {
                 if (clip == null || clip.samples == 0) return 0;
                 if (pausedAt >= 0) return pausedAt;
-                if (double.IsNaN(startDsp)) return 0;
-                long played = (long)(Math.Max(0.0, AudioSettings.dspTime - startDsp) * Frequency);
-                return loop ? (int)(played % clip.samples) : (int)Math.Min(played, clip.samples);
+                if (!Started) return startSample;
+                long position = Position();
+                return loop ? (int)(position % clip.samples) : (int)Math.Min(position, clip.samples);
             }
             set
             {
                 if (pausedAt >= 0) pausedAt = value;
-                else if (!double.IsNaN(startDsp)) startDsp = AudioSettings.dspTime - (double)value / Math.Max(1, Frequency);
+                else { startSample = value; if (Started) scheduledAt = AudioSettings.dspTime; }
             }
         }
 
-        public float time => Frequency > 0 ? (float)timeSamples / Frequency : 0f;
+        private long Position() => startSample + (long)(Math.Max(0.0, AudioSettings.dspTime - scheduledAt) * clip.frequency);
 
-        public void Play() { startDsp = AudioSettings.dspTime; pausedAt = -1; }
-        public void PlayScheduled(double time) { startDsp = time; pausedAt = -1; }
-        public void PlayOneShot(AudioClip oneShot) { }
-        public void Stop() { startDsp = double.NaN; pausedAt = -1; }
+        public void Play() => PlayScheduled(AudioSettings.dspTime);
+        public void PlayScheduled(double time) { scheduledAt = time; pausedAt = -1; }
+        public void Stop() { scheduledAt = double.NaN; pausedAt = -1; startSample = 0; }
         public void Pause()
         {
-            if (!double.IsNaN(startDsp) && pausedAt < 0) pausedAt = timeSamples;
+            if (Started && pausedAt < 0) pausedAt = timeSamples;
         }
         public void UnPause()
         {
             if (pausedAt < 0) return;
-            startDsp = AudioSettings.dspTime - (double)pausedAt / Math.Max(1, Frequency);
+            startSample = pausedAt;
+            scheduledAt = AudioSettings.dspTime;
             pausedAt = -1;
         }
 

@@ -32,7 +32,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
-        internal bool everActive;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
