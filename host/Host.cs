@@ -81,7 +81,14 @@ public static class Host
                     .Append(control.IsInteractable() ? " interactable\n" : " not interactable\n");
         foreach (AudioSource source in all.OfType<AudioSource>())
             if (source.isActiveAndEnabled && source.isPlaying)
-                output.Append("audio ").Append(source.clip.name).Append(" volume ").Append(Format(source.volume)).Append('\n');
+            {
+                output.Append("audio ").Append(source.clip.name).Append(" volume ").Append(Format(source.volume));
+                if (source.GetComponent<AudioLowPassFilter>() is AudioLowPassFilter lowPass && lowPass.enabled)
+                    output.Append(" low-pass ").Append(Format(Mathf.Round(lowPass.cutoffFrequency))).Append(" Hz");
+                if (source.GetComponent<AudioDistortionFilter>() is AudioDistortionFilter distortion && distortion.enabled)
+                    output.Append(" distortion ").Append(Format(distortion.distortionLevel));
+                output.Append('\n');
+            }
         foreach (Graphic graphic in all.OfType<Graphic>())
             if (graphic.isActiveAndEnabled)
                 output.Append("graphic ").Append(Path(graphic.transform)).Append(' ').Append(Point(Engine.MeshCentre(graphic)))

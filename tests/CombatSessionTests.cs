@@ -68,6 +68,19 @@ public class CombatSessionTests
     }
 
     [Fact]
+    public void EarlyPresses_OnASliderHead_JudgeItOnce()
+    {
+        RhythmCombatSession session = Session(Slider(2f, 1f, 0));
+        List<string> labels = ImpactLabels(session);
+
+        Press(session, 1.5f, 0.3f, 0.5f);
+        Press(session, 1.6f, 0.3f, 0.5f);
+        Press(session, 1.7f, 0.3f, 0.5f);
+
+        Assert.Single(labels);
+    }
+
+    [Fact]
     public void LatePress_JudgesNothing_AndTickMissesTheCircleOnceTheEwWindowHasPassed()
     {
         RhythmCombatSession session = Session(Circle(2f), Circle(5f));
@@ -185,23 +198,31 @@ public class CombatSessionTests
         Assert.Equal(75f, Snap(session).PlayerHealth, 3);
     }
 
-    [Fact]
-    public void Session_FailsTheMomentTheGaugeRunsOut()
+    // Twelve circles, one a second from 1 s; each early press on target misses one for 11.
+    [Theory]
+    [InlineData(false, 10)]
+    [InlineData(true, 9)]
+    public void Session_FailsTheMomentTheGaugeRunsOut(bool drainLast, int misses)
     {
-        RhythmChartNote[] notes = new RhythmChartNote[10];
+        RhythmChartNote[] notes = new RhythmChartNote[12];
         for (int index = 0; index < notes.Length; index++)
             notes[index] = Circle(index + 1f);
-        // Drain 50 x 0.38 / 9 = 2.11 per second. Each miss costs 11 after draining to its due
-        // time: 8 misses leave 100 - 88 - 2.11 x 7.2145 < 0, 7 still leave 9.9.
         RhythmCombatSession session = Session(notes);
 
-        session.Tick(10.5f);
+        // Without drain, the tenth miss empties the gauge and the presses after it judge nothing.
+        // With drainLast, nine misses leave 1, which drain from 1 s to 9.6 s takes.
+        for (int index = 0; index < (drainLast ? 9 : notes.Length); index++)
+            Press(session, index + 0.5f);
+        if (drainLast)
+            session.Tick(9.6f);
 
         Assert.True(session.IsFinished);
         Assert.False(session.Result.Won);
         Assert.Equal("Your tempo gauge ran out before the soundtrack ended.", session.Result.Reason);
-        Assert.Equal(8, session.Result.Misses);
-        Assert.Equal(0f, Snap(session).PlayerHealth);
+        Assert.Equal(misses, session.Result.Misses);
+        RhythmCombatSnapshot snapshot = Snap(session);
+        Assert.Equal(misses, snapshot.JudgementSerial);
+        Assert.Equal(0f, snapshot.PlayerHealth);
     }
 
     [Fact]

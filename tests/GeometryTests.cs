@@ -68,6 +68,11 @@ public class GeometryTests
             Assert.Equal(progress, x, 4);
             Assert.Equal(0.5f, y, 5);
         }
+
+        // An L whose legs are both 768 art pixels is symmetric about the line through its corner
+        // that swaps its ends, x_px + y_px = 768, so halfway along by pixel length lies on it.
+        RhythmSliderGeometry.Point(Path(0.1f, 0.1f, 0.5f, 0.1f, 0.5f, 0.1f + 768f / 1080f), 0.5f, out float midX, out float midY);
+        Assert.Equal(768f, (midX - 0.1f) * 1920f + (midY - 0.1f) * 1080f, 0);
     }
 
     [Fact]
@@ -81,10 +86,10 @@ public class GeometryTests
         Assert.Equal(0.5f, x);
         Assert.Equal(0.47f, y);
 
-        // Two equal points: the point itself.
-        RhythmSliderGeometry.Point(Path(0.2f, 0.3f, 0.2f, 0.3f), 0.5f, out x, out y);
-        Assert.Equal(0.2f, x, 5);
-        Assert.Equal(0.3f, y, 5);
+        // Two equal points (exact in binary, so every span is exactly 0): the point itself.
+        RhythmSliderGeometry.Point(Path(0.5f, 0.25f, 0.5f, 0.25f), 0.5f, out x, out y);
+        Assert.Equal(0.5f, x);
+        Assert.Equal(0.25f, y);
     }
 
     // A straight path from x = 0 to x = 1, so the position along it is x.

@@ -519,7 +519,11 @@ namespace TheHitOrDie
             if (error < -(EwWindowSeconds + TimingTolerance))
             {
                 if (note.kind == RhythmNoteKind.Slider)
-                    ResolveSliderHead(note, sliders[noteIndex], 0, error);
+                {
+                    // A slider head is judged once, early or not.
+                    if (!sliders[noteIndex].HeadJudged)
+                        ResolveSliderHead(note, sliders[noteIndex], 0, error);
+                }
                 else
                 {
                     noteIndex++;
