@@ -18,14 +18,13 @@ namespace UnityEngine
     {
         public int frequency { get; private set; }
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public AudioDataLoadState loadState { get; private set; } = AudioDataLoadState.Unloaded;
         public bool LoadAudioData() { loadState = AudioDataLoadState.Loaded; return true; }
 
         /// <summary>A silent clip of the given length.</summary>
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            => new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
     }
 
     public sealed class AudioSource : Behaviour
@@ -87,7 +86,6 @@ namespace UnityEngine
     public sealed class AudioLowPassFilter : Behaviour
     {
         public float cutoffFrequency { get; set; } = 5000f;
-        public float lowpassResonanceQ { get; set; } = 1f;
     }
 
     public sealed class AudioDistortionFilter : Behaviour

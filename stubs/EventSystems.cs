@@ -31,9 +31,7 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { currentInputModule = eventSystem; }
-        internal EventSystem currentInputModule;
-        public GameObject selectedObject => currentInputModule != null ? currentInputModule.currentSelectedGameObject : null;
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData
@@ -44,10 +42,6 @@ namespace UnityEngine.EventSystems
         public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
         public Camera pressEventCamera => null;
-        public Camera enterEventCamera => null;
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerDrag { get; set; }
     }
 
     public struct RaycastResult
@@ -98,11 +92,7 @@ namespace UnityEngine.EventSystems
         {
             for (; t != null; t = t.parent)
                 foreach (CanvasGroup group in t.GetComponents<CanvasGroup>())
-                {
-                    if (!group.enabled) continue;
-                    if (!group.blocksRaycasts) return false;
-                    if (group.ignoreParentGroups) return true;
-                }
+                    if (group.enabled && !group.blocksRaycasts) return false;
             return true;
         }
 
@@ -113,7 +103,6 @@ namespace UnityEngine.EventSystems
             var data = new PointerEventData(this) { position = Input.mousePosition, button = PointerEventData.InputButton.Left };
             RaycastAll(data, hits);
             GameObject over = hits.Count > 0 ? hits[0].gameObject : null;
-            data.pointerEnter = over;
 
             var chain = new List<GameObject>();
             for (Transform t = over != null ? over.transform : null; t != null; t = t.parent) chain.Add(t.gameObject);
@@ -132,8 +121,6 @@ namespace UnityEngine.EventSystems
                 dragged = GetEventHandler<IDragHandler>(over);
                 lastDragPosition = data.position;
             }
-            data.pointerPress = pressed;
-            data.pointerDrag = dragged;
             if (Input.GetMouseButton(0) && dragged != null && data.position != lastDragPosition)
             {
                 lastDragPosition = data.position;

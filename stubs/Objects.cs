@@ -65,9 +65,8 @@ namespace UnityEngine
         {
             foreach (object attribute in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                RequireComponent require = (RequireComponent)attribute;
-                foreach (Type needed in new[] { require.m_Type0, require.m_Type1 })
-                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
+                Type needed = ((RequireComponent)attribute).m_Type0;
+                if (GetComponent(needed) == null) AddComponent(needed);
             }
             Component component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
@@ -225,9 +224,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
     }
 }
 

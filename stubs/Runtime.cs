@@ -64,7 +64,6 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isPlaying => true;
-        public static bool isFocused { get; internal set; } = true;
     }
 
     public static class Debug
@@ -134,7 +133,6 @@ namespace UnityEngine
             }
         }
         public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out float v) ? v : defaultValue;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void SetFloat(string key, float value) { Values[key] = value; Save(); }
         public static void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(Values));
         /// <summary>Host and tests: forget the cached values so the file is read again.</summary>
@@ -159,7 +157,6 @@ namespace UnityEngine
         private readonly Dictionary<int, object> properties = new Dictionary<int, object>();
         private readonly HashSet<string> keywords = new HashSet<string>();
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; }
         public Shader shader { get; set; }
         /// <summary>Property names the material's shader declares (a placeholder shader declares none).</summary>
         public bool HasProperty(int id) => properties.ContainsKey(id);
@@ -167,7 +164,6 @@ namespace UnityEngine
         public void SetColor(int id, Color value) => properties[id] = value;
         public void SetVector(int id, Vector4 value) => properties[id] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Animator : Behaviour
@@ -196,7 +192,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public class CanvasRenderer : Component

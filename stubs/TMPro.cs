@@ -19,14 +19,12 @@ namespace TMPro
         public virtual string text { get { return textValue; } set { if (textValue != value) { textValue = value ?? string.Empty; SetVerticesDirty(); } } }
         public float alpha { get { return color.a; } set { Color c = color; c.a = value; color = c; } }
         public TMP_FontAsset font { get; set; }
-        public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public float characterSpacing { get; set; }
         /// <summary>A per-text material instance (its placeholder shader declares no properties).</summary>
         public Material fontMaterial { get { return fontMaterialInstance ??= new Material((Shader)null) { name = "Font Material (Instance)" }; } set { fontMaterialInstance = value; } }
 

@@ -17,7 +17,6 @@ namespace UnityEngine
             set { SetParent(value, true); }
         }
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -49,7 +48,6 @@ namespace UnityEngine
             siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         /// <summary>Slash-separated names below this transform, inactive children included.</summary>
         public Transform Find(string path)
@@ -73,7 +71,6 @@ namespace UnityEngine
         }
         public Quaternion localRotation { get { return rotationLocal; } set { rotationLocal = value; } }
         public Vector3 localScale { get { return scaleLocal; } set { scaleLocal = value; } }
-        public Vector3 localEulerAngles { get { return rotationLocal.eulerAngles; } set { rotationLocal = Quaternion.Euler(value); } }
 
         public Vector3 position
         {
@@ -86,7 +83,6 @@ namespace UnityEngine
             set { rotationLocal = parentTransform != null ? Quaternion.Inverse(parentTransform.rotation) * value : value; }
         }
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 lossyScale => parentTransform != null ? Vector3.Scale(parentTransform.lossyScale, scaleLocal) : scaleLocal;
 
         /// <summary>Rotates by Euler angles in local space.</summary>
         public void Rotate(Vector3 eulers) { rotationLocal = rotationLocal * Quaternion.Euler(eulers); }

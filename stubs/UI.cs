@@ -13,19 +13,18 @@ namespace UnityEngine
         public Vector3 normal;
         public Vector4 tangent;
         public Color32 color;
-        public Vector4 uv0, uv1, uv2, uv3;
+        public Vector4 uv0, uv1;
         public static UIVertex simpleVert => new UIVertex { color = Color.white, normal = new Vector3(0f, 0f, -1f), tangent = new Vector4(1f, 0f, 0f, -1f) };
     }
 }
 
 namespace UnityEngine.UI
 {
-    public class VertexHelper : IDisposable
+    public class VertexHelper
     {
         private readonly List<UIVertex> vertices = new List<UIVertex>();
         private readonly List<int> indices = new List<int>();
         public int currentVertCount => vertices.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { vertices.Clear(); indices.Clear(); }
         public void AddVert(UIVertex vertex) => vertices.Add(vertex);
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) =>
@@ -42,9 +41,6 @@ namespace UnityEngine.UI
             }
             return new Rect(min, max - min);
         }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = vertices[i];
-        public void SetUIVertex(UIVertex vertex, int i) => vertices[i] = vertex;
-        public void Dispose() => Clear();
     }
 
     public static class StencilMaterial
@@ -117,7 +113,6 @@ namespace UnityEngine.UI
     public class MaskableGraphic : Graphic
     {
         [NonSerialized] protected Material m_MaskMaterial;
-        public bool maskable { get; set; } = true;
         public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
     }
 
@@ -135,21 +130,13 @@ namespace UnityEngine.UI
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f), pressedColor = new Color(0.78f, 0.78f, 0.78f),
-            selectedColor = new Color(0.96f, 0.96f, 0.96f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1f, fadeDuration = 0.1f
-        };
     }
 
     public class Selectable : UIBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, ISelectHandler, IDeselectHandler
     {
         public bool interactable { get; set; } = true;
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        public Graphic targetGraphic { get; set; }
+        public ColorBlock colors { get; set; }
 
         /// <summary>False when not interactable or when a CanvasGroup above forbids interaction.</summary>
         public virtual bool IsInteractable()
@@ -157,11 +144,7 @@ namespace UnityEngine.UI
             if (!interactable) return false;
             for (Transform t = transform; t != null; t = t.parent)
                 foreach (CanvasGroup group in t.GetComponents<CanvasGroup>())
-                {
-                    if (!group.enabled) continue;
-                    if (!group.interactable) return false;
-                    if (group.ignoreParentGroups) return true;
-                }
+                    if (group.enabled && !group.interactable) return false;
             return true;
         }
 
@@ -205,13 +188,11 @@ namespace UnityEngine.UI
         }
     }
 
+    /// <summary>A slider over Unity's default range, 0 to 1.</summary>
     public class Slider : Selectable, IDragHandler
     {
         public class SliderEvent : UnityEvent<float> { }
         private float current;
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1f;
-        public bool wholeNumbers { get; set; }
         public RectTransform fillRect { get; set; }
         public RectTransform handleRect { get; set; }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
@@ -219,15 +200,14 @@ namespace UnityEngine.UI
         public virtual float value { get { return current; } set { Set(value, true); } }
         public float normalizedValue
         {
-            get { return Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value); }
-            set { this.value = Mathf.Lerp(minValue, maxValue, value); }
+            get { return value; }
+            set { this.value = value; }
         }
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         private void Set(float input, bool notify)
         {
-            float clamped = Mathf.Clamp(input, minValue, maxValue);
-            if (wholeNumbers) clamped = Mathf.Round(clamped);
+            float clamped = Mathf.Clamp01(input);
             if (current == clamped) return;
             current = clamped;
             UpdateVisuals();
