@@ -90,7 +90,10 @@ public static class Scenes
         Control(root, "Pause", 1840f, 980f, 96f, 96f);
         Transform pool = Fill(root, "Damage feedback pool").transform;
         for (int i = 0; i < 3; i++) Text(pool, "Damage " + i, 960f, 420f, 300f, 50f);
-        if (battle) Node(root, "Cookie", 960f, 0.47f * 1080f, 154f, 154f, typeof(Cookie));
+        // The cookie takes the pointer over the void at (0.5, 0.47); in the older scenes, over the whole arena,
+        // where ContainsEnemy tells the enemy's silhouette.
+        if (battle && Legacy) Fill(root, "Cookie", typeof(Cookie));
+        else if (battle) Node(root, "Cookie", 960f, 0.47f * 1080f, 154f, 154f, typeof(Cookie));
     }
 
     private static void BuildMenu(Transform root)

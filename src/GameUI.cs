@@ -1421,8 +1421,9 @@ public sealed class GameUI : MonoBehaviour
         {
             lastJudgementSerial=state.JudgementSerial;
             int score=state.LastJudgement;
-            // Protect the dedicated Miss readout throughout its red-failure window.
-            if(score<=0 || missAge>=MissPriorityDuration)
+            // Protect the dedicated Miss readout throughout its red-failure window, and keep the
+            // "break" label that ShowFailure gave a slider break this frame.
+            if((score<=0 && !(missAge<=0f && state.LastHealthLossKind==SliderBreakLossKind)) || missAge>=MissPriorityDuration)
             {
                 objectJudgementAge=0f;
                 objectFeedbackLifetime=JudgementLifetime;
