@@ -15,14 +15,16 @@ using Xunit;
 public static class Game
 {
     private static int frame, countIn;
+    private static bool legacy;
 
-    public static void Boot()
+    public static void Boot(bool legacy = false)
     {
+        Game.legacy = legacy;
         PlayerPrefs.FilePath = Path.Combine(Path.GetTempPath(), "echoes-tests-playerprefs.json");
         File.Delete(PlayerPrefs.FilePath);
         PlayerPrefs.Reload();
         Engine.Errors.Clear();
-        Host.Boot(false);
+        Host.Boot(legacy);
         Do("move 100 1000");
     }
 
@@ -52,6 +54,9 @@ public static class Game
         return m.Groups[1].Value + " " + m.Groups[2].Value;
     }
 
+    /// <summary>The component on the live object of that name: for the state that `show` does not print.</summary>
+    public static T Component<T>(string name) => Engine.Objects.First(o => o.name == name).GetComponent<T>();
+
     public static bool WaitFor(Func<string, bool> holds, float seconds)
     {
         for (int i = 0; !holds(Show()); i++, Do("wait 0.0167"))
@@ -63,22 +68,23 @@ public static class Game
     public static bool WaitFor(string text, float seconds)
         => WaitFor(s => s.Contains("\"" + text + "\"") || s.StartsWith("scene " + text + "\n"), seconds);
 
-    public static void StartBattle(int track = 0)
+    public static void StartBattle(int track = 0, bool legacy = false)
     {
-        Boot();
+        Boot(legacy);
         if (track == 1) Do("click " + At("Track - Scorcher"));
         Do("click " + At("Begin the ritual"));
         AwaitCountIn();
     }
 
-    /// <summary>Waits for the count-in's first caption, whose frame reads song time -3.6 + 1/60.</summary>
+    /// <summary>Waits for the count-in's first caption, whose frame reads song time -3.6 + 1/60; in the older scenes
+    /// (no captions, a 1.2 s count-in) for the clock's first track length, whose frame reads -1.2 + 1/60.</summary>
     public static void AwaitCountIn()
     {
-        Assert.True(WaitFor("THE COOKIE IS HUNGRY", 6f));
+        Assert.True(legacy ? WaitFor(s => Regex.IsMatch(s, "Track clock \"SONG 0:00 / [1-9]"), 6f) : WaitFor("THE COOKIE IS HUNGRY", 6f));
         countIn = frame;
     }
 
-    public static float SongTime => -3.6f + (frame - countIn + 1) / 60f;
+    public static float SongTime => (legacy ? -1.2f : -3.6f) + (frame - countIn + 1) / 60f;
 
     /// <summary>Runs frames so that the next frame is the first at or after song time t.</summary>
     public static void WaitUntil(float t) => Wait((int)Math.Ceiling((t - SongTime) * 60f - 0.001f) - 1);
@@ -266,7 +272,17 @@ public class BattleTests
         Game.StartBattle();
         Game.AutoPlay(chart.notes);
         Assert.True(Game.WaitFor("THE COOKIE HAS BEEN FED", chart.duration - Game.SongTime + 1f));
+        // Issue 5: the win schedules the TV shutdown sounds 3.4 s and 5.5 s ahead. Both are listed (as scheduled)
+        // at once; the 1 s glitch still sounds 4.2 s on and is over by 4.5 s. The results play the victory cue.
+        string won = Game.Show();
+        Assert.Contains("audio tvShutdownGlitch ", won);
+        Assert.Contains("audio tvShutdownFinalFlash ", won);
+        Game.Do("wait 4.2");
+        Assert.Contains("audio tvShutdownGlitch ", Game.Show());
+        Game.Do("wait 0.3");
+        Assert.DoesNotContain("audio tvShutdownGlitch ", Game.Show());
         Assert.True(Game.WaitFor("RUN COMPLETE", 10f));
+        Assert.Contains("audio victoryResult ", Game.Show());
         Assert.Matches(@"100\.00% accuracy.*Ew  0.*Miss  0", Stats);
         Assert.Empty(Engine.Errors);
     }
