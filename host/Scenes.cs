@@ -41,14 +41,16 @@ public static class Scenes
         ui.gameplayDimmingOverlay.color = new Color(0f, 0f, 0f, 0f);
 
         BuildBattle(Fill(stage, "Cathedral - battle").transform, battle);
-        foreach (Transform root in new[] { Fill(stage, "ECHOES - main menu").transform, Fill(stage, "Pause - timing calibration").transform, Fill(stage, "Run complete").transform })
-        {
-            if (root.name == "ECHOES - main menu") BuildMenu(root); else if (root.name == "Run complete") BuildResults(root); else BuildPause(root);
+        Transform menu = Fill(stage, "ECHOES - main menu").transform, pause = Fill(stage, "Pause - timing calibration").transform,
+            results = Fill(stage, "Run complete").transform;
+        BuildMenu(menu);
+        BuildPause(pause);
+        BuildResults(results);
+        foreach (Transform root in new[] { menu, pause, results })
             foreach (Button button in root.GetComponentsInChildren<Button>(true)) button.gameObject.AddComponent<ArcaneHUDControlFeedback>();
-        }
         ui.concertCaption = Text(stage, "Concert caption", 960f, 540f, 1200f, 120f);
         Fill(stage, "Scene transition vignette", typeof(SceneTransitionVignette));
-        BuildAudio(canvasRect, stage);
+        BuildAudio(canvasRect, menu, pause, results);
 
         new GameObject("EventSystem", typeof(EventSystem));
     }
@@ -132,7 +134,7 @@ public static class Scenes
     }
 
     /// <summary>The audio manager under the canvas, its voices and a silent clip named after each clip field.</summary>
-    private static void BuildAudio(Transform canvas, Transform stage)
+    private static void BuildAudio(Transform canvas, Transform menu, Transform pause, Transform results)
     {
         var audio = new GameObject("Audio", typeof(RhythmAudioManager), typeof(RhythmUIAudioBindings));
         audio.transform.SetParent(canvas, false);
@@ -145,7 +147,6 @@ public static class Scenes
         Serialize(manager, "menuMusicSource", Voices(audio.transform, "Menu music", 1)[0]);
         Serialize(manager, "sliderTrackingSource", Voices(audio.transform, "Slider tracking", 1)[0]);
 
-        Transform menu = stage.Find("ECHOES - main menu"), pause = stage.Find("Pause - timing calibration"), results = stage.Find("Run complete");
         Serialize(audio.GetComponent<RhythmUIAudioBindings>(), "buttons", new[]
         {
             Binding(menu, "Track - Break the line", RhythmUIAudioAction.SongSelect),
