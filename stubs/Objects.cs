@@ -81,7 +81,7 @@ namespace UnityEngine
             return null;
         }
         public T GetComponent<T>() { foreach (Component c in components) if (!c.destroyed && c is T t) return t; return default; }
-        public T[] GetComponents<T>() { var list = new List<T>(); Collect(list, false, true); return list.ToArray(); }
+        public T[] GetComponents<T>() { var list = new List<T>(); Collect(list, true, true); return list.ToArray(); }
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>(); Collect(list, includeInactive, false);
