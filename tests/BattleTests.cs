@@ -20,7 +20,7 @@ public static class Game
     public static void Boot(bool legacy = false)
     {
         Game.legacy = legacy;
-        PlayerPrefs.FilePath = Path.Combine(Path.GetTempPath(), "echoes-tests-playerprefs.json");
+        PlayerPrefs.FilePath = Path.Combine(Path.GetTempPath(), "rhythm-tests-playerprefs.json");
         File.Delete(PlayerPrefs.FilePath);
         PlayerPrefs.Reload();
         Engine.Errors.Clear();
