@@ -172,12 +172,15 @@ public class BattleTests
     public void Clicks_AreJudgedByTimingAndPlace_AndDriveScoreComboAccuracyAndTempo()
     {
         RhythmChartNote[] n = Game.Chart().notes;
+        var numbers = new List<string>(); // each section's cues count from 1
         Game.StartBattle();
         Game.WaitUntil(n[0].time);
+        numbers.Add(Game.Text("Number"));
         Game.Do("click " + Game.Cue(n[0]));
         Assert.Equal(("PERFECT", "1×", "0000302\\n<size=26>100.00%</size>", 100), (Judgement, Combo, Score, Tempo));
 
         Game.WaitUntil(n[1].time);
+        numbers.Add(Game.Text("Number"));
         int tempo = Tempo;
         Game.Do("click " + Game.Screen(n[1].x + 0.2f, n[1].y)); // on time, off the cue
         Assert.True(Game.WaitFor("MISS", 0.5f));
@@ -189,6 +192,8 @@ public class BattleTests
         Assert.Equal(("MISS", "0×", "0000302\\n<size=26>33.33%</size>"), (Judgement, Combo, Score));
 
         Game.WaitUntil(n[3].time);
+        numbers.Add(Game.Text("Number"));
+        Assert.Equal(new[] { "1", "2", "1" }, numbers);
         tempo = Tempo;
         Game.Do("click " + Game.Cue(n[3]));
         Assert.Equal(("PERFECT", "1×", "0000604\\n<size=26>50.00%</size>"), (Judgement, Combo, Score));
