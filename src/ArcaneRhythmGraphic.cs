@@ -206,7 +206,7 @@ public sealed class ArcaneRhythmGraphic : MaskableGraphic
         // The serial is consumed before the grade check, so an unlisted grade is skipped for good.
         lastJudgementSerial = state.JudgementSerial;
         int grade = state.LastJudgement;
-        if (grade != 300 && grade != 100 && grade != 50)
+        if (grade != 300 && grade != 200 && grade != 100 && grade != 50)
             return;
         judgementGrade = grade;
         judgementPosition = Pixels(state.JudgementX, state.JudgementY);

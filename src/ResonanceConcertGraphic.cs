@@ -488,6 +488,7 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
         // Full-rect quad with effect channel 0. The shader draws the whole backdrop on it.
         AddQuad(helper, new Vector2(rect.xMin, rect.yMin), new Vector2(rect.xMin, rect.yMax),
             new Vector2(rect.xMax, rect.yMax), new Vector2(rect.xMax, rect.yMin), color, Vector4.zero, false);
+        AddPerimeterSpectrum(helper, rect);
 
         // Spells are only drawn while playing.
         if (!Application.isPlaying)
@@ -516,8 +517,8 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
                 spell.Kind == 2 ? VioletSpell : CyanSpell;
             spellColor *= color;
             Vector2 position = ArtPoint(rect, SpellPoint(spell, progress));
-            float arrival = Mathf.SmoothStep(0.45f, 1f, raw);
-            // About 1% of rect height, growing from 95% to 105% over the second half. At 1080 px a
+            float arrival = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.45f, 1f, raw));
+            // About 1% of rect height, growing from 95% to 105% from 45% of the flight on. At 1080 px a
             // cyan core has a radius of about 10 px.
             float radius = height * StarRadius * (spell.Kind == 4 ? 1.12f : 1f) * Mathf.Lerp(0.95f, 1.05f, arrival);
             Color halo = spellColor;

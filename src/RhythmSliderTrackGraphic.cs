@@ -151,8 +151,8 @@ public sealed class RhythmSliderTrackGraphic : MaskableGraphic
 
         float halfWidth = width * 0.5f;
         float borderWidth = Mathf.Min(BorderWidth, halfWidth);
-        // Feather is in reference units: 1.25 when the rect is 1920 wide, 0.625 at 960.
-        float feather = FeatherPixels * bounds.width / 1920f;
+        // Feather is FeatherPixels on screen, in reference units: 1.25 when the rect is 1920 wide, 2.5 at 960.
+        float feather = FeatherPixels * 1920f / bounds.width;
         var lineColor = Color.Lerp(tint, PaleNeon, 0.58f);
         lineColor.a = EdgeOpacity * revealAlpha;
         var fillColor = Color.Lerp(LaneNavy, tint, 0.16f);

@@ -131,23 +131,27 @@ public sealed class RhythmUISliderAudio :
         }
 
         Rect rect = sliderRectTransform.rect;
-        // Handle half-width in the slider's local units, so the value tracks the handle centre.
+        // The slider's direction gives the axis read (0 is x, 1 is y) and which end is 0.
+        int axis = slider.direction == Slider.Direction.BottomToTop || slider.direction == Slider.Direction.TopToBottom ? 1 : 0;
+        bool reversed = slider.direction == Slider.Direction.RightToLeft || slider.direction == Slider.Direction.TopToBottom;
+        // Handle half-size along that axis in the slider's local units, so the value tracks the handle centre.
         // Rect -100..100 with a 20-wide handle gives -90..90; pointer at 0 sets 0.5.
         float handleRadius = slider.handleRect != null
-            ? Mathf.Abs(
+            ? Mathf.Abs(((Vector2)
                 sliderRectTransform.InverseTransformVector(
-                    slider.handleRect.TransformVector(Vector3.right * slider.handleRect.rect.width)).x) * 0.5f
+                    slider.handleRect.TransformVector(axis == 0 ? Vector3.right * slider.handleRect.rect.width : Vector3.up * slider.handleRect.rect.height)))[axis]) * 0.5f
             : 0f;
-        float min = rect.xMin + handleRadius;
-        float max = rect.xMax - handleRadius;
+        float min = rect.min[axis] + handleRadius;
+        float max = rect.max[axis] - handleRadius;
         // A handle as wide as the rect leaves no travel; the value is left unchanged.
         if (max <= min)
         {
             return;
         }
 
-        // InverseLerp clamps, so pointing past an end pins 0 or 1; only x is read.
-        slider.normalizedValue = Mathf.InverseLerp(min, max, localPoint.x);
+        // InverseLerp clamps, so pointing past an end pins 0 or 1.
+        float value = Mathf.InverseLerp(min, max, localPoint[axis]);
+        slider.normalizedValue = reversed ? 1f - value : value;
     }
 
     private void Highlight()

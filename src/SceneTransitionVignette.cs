@@ -113,8 +113,8 @@ public sealed class SceneTransitionVignette : MaskableGraphic
         }
         SceneTransitionVignette current = instance;
         // Restarting mid-transition abandons every coroutine on this instance, including a running
-        // results reveal.
-        if (current.transitionRunning) current.StopAllCoroutines();
+        // results or incoming reveal.
+        if (current.transitionRunning || current.incomingRevealActive) current.StopAllCoroutines();
         current.transitionRunning = true;
         current.center = ClampCenter(sourceCenter);
         current.irisStartRadius = Mathf.Max(1f, sourceRadius);
@@ -320,7 +320,7 @@ public sealed class SceneTransitionVignette : MaskableGraphic
     {
         transitionRunning = true;
         center = ClampCenter(focalCenter);
-        focalBorderRadius = Mathf.Max(1f, focalRadius);
+        focalBorderRadius = focalRadius = Mathf.Max(1f, focalRadius);
         irisHoleRadius = 0f;
         openingIris = false;
         closingIris = false;
@@ -341,11 +341,11 @@ public sealed class SceneTransitionVignette : MaskableGraphic
         {
             elapsed += Time.unscaledDeltaTime;
             progress = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(elapsed / ResultsOpenDuration));
-            irisHoleRadius = focalBorderRadius * progress;
+            irisHoleRadius = focalRadius * progress;
             SetVerticesDirty();
             yield return null;
         }
-        irisHoleRadius = focalBorderRadius;
+        irisHoleRadius = focalRadius;
         direction = TransitionDirection.None;
         openingIris = false;
         transitionRunning = false;

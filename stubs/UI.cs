@@ -192,7 +192,9 @@ namespace UnityEngine.UI
     public class Slider : Selectable, IDragHandler
     {
         public class SliderEvent : UnityEvent<float> { }
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         private float current;
+        public Direction direction { get; set; }
         public RectTransform fillRect { get; set; }
         public RectTransform handleRect { get; set; }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
@@ -221,14 +223,17 @@ namespace UnityEngine.UI
             if (handleRect != null) { handleRect.anchorMin = new Vector2(n, handleRect.anchorMin.y); handleRect.anchorMax = new Vector2(n, handleRect.anchorMax.y); }
         }
 
-        /// <summary>Left to right over the handle's (or fill's) container, or the slider's own rect.</summary>
+        /// <summary>Along the direction over the handle's (or fill's) container, or the slider's own rect.</summary>
         private void UpdateDrag(PointerEventData eventData)
         {
             RectTransform area = (handleRect != null ? handleRect.parent : fillRect != null ? fillRect.parent : transform) as RectTransform;
             if (area == null) return;
             Rect r = area.rect;
             Vector2 local = area.InverseTransformPoint(eventData.position);
-            if (r.width > 0f) normalizedValue = Mathf.Clamp01((local.x - r.xMin) / r.width);
+            int axis = direction >= Direction.BottomToTop ? 1 : 0;
+            if (r.size[axis] <= 0f) return;
+            float t = Mathf.Clamp01((local[axis] - r.min[axis]) / r.size[axis]);
+            normalizedValue = direction == Direction.RightToLeft || direction == Direction.TopToBottom ? 1f - t : t;
         }
 
         public override void OnPointerDown(PointerEventData eventData)

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using TheHitOrDie;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // Issue 5: the audio, through the host's scenes. `show` lists each playing source by its clip, named after the
@@ -74,6 +75,9 @@ public class AudioTests
         Assert.True(Plays("uiHover"));
         Game.Do("click " + Game.At("Master volume slider"));
         Assert.True(Plays("uiClick"));
+        Game.Component<Slider>("Master volume slider").direction = Slider.Direction.RightToLeft;
+        Game.Do("click 1560 880"); // 100 of its 280 px of travel left of its centre
+        Assert.Equal("86%", Game.Text("Audio volume value"));
 
         Game.Do("click " + Game.At("Begin the ritual"));
         Game.AwaitCountIn();

@@ -202,6 +202,9 @@ public class BattleTests
         Game.WaitUntil(n[4].time + 0.13f);
         Game.Do("click " + Game.Cue(n[4]));
         Assert.Equal(("ALRIGHT", "2×", "0000808\\n<size=26>53.33%</size>"), (Judgement, Combo, Score));
+        Game.Do("wait 0.0167");
+        Assert.Equal(FormattableString.Invariant($"{Math.Round(n[4].x * 1920f)} {Math.Round((1f - n[4].y) * 1080f)}"),
+            Game.At("07 - Spatial runes and spell trajectories")); // its judgement ring, on the cue
 
         Game.WaitUntil(n[5].time - 0.19f);
         Game.Do("click " + Game.Cue(n[5]));
@@ -267,6 +270,11 @@ public class BattleTests
         Assert.True(Game.WaitFor("YOU ARE THE SNACK", 40f));
         Assert.True(Game.WaitFor("CONSUMED", 5f));
         Assert.True(Game.WaitFor("RUN COMPLETE", 5f));
+        Game.Do("wait 1"); // the results reveal holds black, then opens the hole to the results circle
+        Game.Component<GameUI>("Game").GetResultsTransitionFocal(out float radius);
+        var vignette = Game.Component<SceneTransitionVignette>("Scene transition vignette");
+        Assert.Equal(radius, (float)typeof(SceneTransitionVignette).GetField("irisHoleRadius",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(vignette));
         Assert.Matches(@"^<size=\d+>0000000</size>.*0\.00% accuracy.*Perfect  0.*Alright  0    Ew  0.*Miss  [1-9]", Stats);
     }
 

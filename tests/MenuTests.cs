@@ -21,7 +21,8 @@ public class MenuTests
         Assert.Equal("SCORCHER", Game.Text("Track - Scorcher/Label"));
         Assert.Equal("174 BPM  ·  2:12", Game.Text("Selected track summary"));
         Assert.Equal("NØM", Game.Text("Begin the ritual/Label"));
-        Assert.Matches(@"(?m)^graphic \S.*/Resonance concert \(\d+, \d+\) vertices [1-9]\d*$", show);
+        // The backdrop quad and the perimeter spectrum's 2 × 48 + 2 × 28 bars: 4 + 152 × 4 vertices.
+        Assert.Matches(@"(?m)^graphic \S.*/Resonance concert \(\d+, \d+\) vertices 612$", show);
         Assert.Empty(Engine.Errors);
     }
 
