@@ -263,10 +263,10 @@ public sealed class ArcaneRhythmGraphic : MaskableGraphic
 
     private float EdgeFeatherPixels()
     {
-        // At a rect width of 1920 the feather is 1.25; at 960 it is 0.625. It never drops below
-        // 0.00125.
+        // 1.25 pixels on screen, in reference units: 1.25 at a rect width of 1920, 2.5 at 960. The
+        // scale never drops below MinimumArtScale.
         float safeScale = bounds.width / 1920f;
-        return 1.25f * Mathf.Max(MinimumArtScale, safeScale);
+        return 1.25f / Mathf.Max(MinimumArtScale, safeScale);
     }
 
     private int AddVertex(Vector2 point, Color tint)
