@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 5: the audio, through the host's scenes. `show` lists each playing source by its clip, named after the
+// The audio, through the host's scenes. `show` lists each playing source by its clip, named after the
 // RhythmAudioManager field (1 s long; the menu loop 60 s), with its volume and any defeat filters.
 public class AudioTests
 {

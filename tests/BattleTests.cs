@@ -137,7 +137,7 @@ public static class Game
     }
 }
 
-// Issue 4: the battle, through the host's own scenes and commands.
+// The battle, through the host's own scenes and commands.
 public class BattleTests
 {
     private static string Judgement => Game.Text("Object judgement - authoritative");
@@ -285,7 +285,7 @@ public class BattleTests
         Game.StartBattle();
         Game.AutoPlay(chart.notes);
         Assert.True(Game.WaitFor("THE COOKIE HAS BEEN FED", chart.duration - Game.SongTime + 1f));
-        // Issue 5: the win schedules the TV shutdown sounds 3.4 s and 5.5 s ahead. Both are listed (as scheduled)
+        // The win schedules the TV shutdown sounds 3.4 s and 5.5 s ahead. Both are listed (as scheduled)
         // at once; the 1 s glitch still sounds 4.2 s on and is over by 4.5 s. The results play the victory cue.
         string won = Game.Show();
         Assert.Contains("audio tvShutdownGlitch ", won);

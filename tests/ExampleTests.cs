@@ -1,7 +1,7 @@
 using TMPro;
 using Xunit;
 
-// One test per job of the example's issue, through the example's own scene and drivers.
+// One test per job of the example, through the example's own scene and drivers.
 // The engine stand-in is static, so these share one collection and run one at a time.
 [Collection("Engine")]
 public class ExampleTests

@@ -7,8 +7,8 @@ using TheHitOrDie;
 using UnityEngine;
 using Xunit;
 
-// Issue 6: the older arena scenes (the host's --legacy: no concert graphics), and the scene components no other
-// issue placed. The legacy arena redraws its layers every frame, which is slow here, so the legacy runs play
+// The older arena scenes (the host's --legacy: no concert graphics), and the scene components that no other
+// scene holds. The legacy arena redraws its layers every frame, which is slow here, so the legacy runs play
 // charts whose first notes are moved to the first seconds.
 public class LegacyTests
 {

@@ -4,7 +4,7 @@ using Xunit;
 // The engine stand-in is static: no two tests may run at once.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Issue 3: the main menu, through the host's own scene and commands.
+// The main menu, through the host's own scene and commands.
 public class MenuTests
 {
     public MenuTests() => Game.Boot();
