@@ -397,7 +397,7 @@ namespace TheHitOrDie
             for (int index = 0; index < recentCount; index++)
             {
                 float distance = DistanceBetween(x, y, recentX[index], recentY[index]);
-                if (distance < AlrightWindowSeconds) penalty += (AlrightWindowSeconds - distance) * 2f;
+                if (distance < 0.16f) penalty += (0.16f - distance) * 2f;
             }
             return penalty;
         }
