@@ -146,18 +146,18 @@ public sealed class GameUI : MonoBehaviour
     private readonly FloatingLabel[] floatingLabels = new FloatingLabel[MaximumFloatingLabels];
     private readonly List<Graphic> menuSurroundGraphics = new List<Graphic>(), menuPlayGraphics = new List<Graphic>(), pauseSurroundGraphics = new List<Graphic>(), pauseControlGraphics = new List<Graphic>();
     private readonly List<Color> menuSurroundColors = new List<Color>(), menuPlayColors = new List<Color>(), pauseSurroundColors = new List<Color>(), pauseControlColors = new List<Color>();
-    private float comboPunchAge=.24f;
+    private float comboPunchAge=FeedbackPunchDuration;
     private float comboPunchStrength;
-    private bool healthDamagePending,paused,enemyAlive,showingResults,empoweredImpact,defeatSequenceActive; private float defeatSequenceAge; private int lastCombo,lastComboBreakSerial,brokenCombo; private bool breakingCombo;private float displayedHealth=1f,targetHealth=1f,recentFlow=.5f,recoveryMultiplier=1f;
+    private bool healthDamagePending,paused,enemyAlive,showingResults,empoweredImpact,defeatSequenceActive; private float defeatSequenceAge; private int lastCombo,lastComboBreakSerial,brokenCombo; private bool breakingCombo;private float displayedHealth=1f,targetHealth=1f,recentFlow=InitialFlow,recoveryMultiplier=1f;
     private const float TextGlowInner = 0.03f, TextGlowOuter = 0.08f, TextGlowPower = 0.75f;
     private const float GameplayBloomIntensity = 0.30f;
     private const float GameplayBloomThreshold = 0.85f;
     private const float GameplayBloomScatter = 0.65f;
-    private float hitAge=.28f,burstAge=.42f,deathAge=-1f,judgementAge=.7f,objectJudgementAge=.7f,missAge=1.1f,objectFeedbackLifetime=.7f,globalFeedbackLifetime=.7f;
-    private float leftArmCastAge = .42f, rightArmCastAge = .42f;
+    private float hitAge=HitDuration,burstAge=BurstDuration,deathAge=-1f,judgementAge=JudgementLifetime,objectJudgementAge=JudgementLifetime,missAge=MissFeedbackDuration,objectFeedbackLifetime=JudgementLifetime,globalFeedbackLifetime=JudgementLifetime;
+    private float leftArmCastAge = HandCastDuration, rightArmCastAge = HandCastDuration;
     private float animationTime,menuTime;
     private int spellSequence,floatSequence,lastJudgementSerial,lastHealthLossSerial;
-    private int pendingSpellKind=-1;private float runeReleaseAge=.56f,parryRecoilAge=.42f;private string lastRuneName="LIGHTNING",releasedRuneName;
+    private int pendingSpellKind=-1;private float runeReleaseAge=RuneReleaseDuration,parryRecoilAge=ParryRecoilDuration;private string lastRuneName="LIGHTNING",releasedRuneName;
     private Vector2 objectJudgementOrigin;
     private Vector2 enemyOrigin,stageOrigin, handsOrigin, objectJudgementSize;
     private Quaternion stageRotationOrigin, handsRotationOrigin;
@@ -311,7 +311,7 @@ public sealed class GameUI : MonoBehaviour
         stage=null;menuRoot=resultRoot=gameUI=pauseUI=null;
         scoreText=sliderText=null;levelSlider=null;
         enemyArt=timingArt=handsArt=atmosphereArt=impactArt=menuAtmosphere=null;
-        leftArmCastAge = rightArmCastAge = .42f;
+        leftArmCastAge = rightArmCastAge = HandCastDuration;
         trackText=timeText=waveText=enemyNameText=enemyStatusText=comboText=wardText=castingText=hintText=judgementText=objectJudgementText=wardDamageText=null;
         resumeCountdownText=null;rhythmArt=null;trackSummary=null;pauseCircle=null;menuPlayButton=null;
         menuVolumeButton=null;menuMasterVolumeSlider=null;menuMasterVolumeSliderAudio=null;menuVolumePopupCanvasGroup=null;
@@ -328,9 +328,9 @@ public sealed class GameUI : MonoBehaviour
         Array.Clear(floatingLabels, 0, floatingLabels.Length);
         resultTitle=resultReason=resultStats=null;enemyHealthBar=wardBar=null;enemyHealthFill=wardHealthFill=null;
         uiHits.Clear();paused=enemyAlive=showingResults=empoweredImpact=false;
-        deathAge=-1f;hitAge=.28f;burstAge=.42f;judgementAge=objectJudgementAge=.7f;missAge=1.1f;
+        deathAge=-1f;hitAge=HitDuration;burstAge=BurstDuration;judgementAge=objectJudgementAge=JudgementLifetime;missAge=MissFeedbackDuration;
         animationTime=menuTime=0f;floatSequence=spellSequence=lastJudgementSerial=lastHealthLossSerial=0;
-        pendingSpellKind=-1;lastRuneName="LIGHTNING";releasedRuneName=null;runeReleaseAge=.56f;parryRecoilAge=.42f;
+        pendingSpellKind=-1;lastRuneName="LIGHTNING";releasedRuneName=null;runeReleaseAge=RuneReleaseDuration;parryRecoilAge=ParryRecoilDuration;
         controller=null;
         The.gameUI=this;
     }
@@ -791,9 +791,9 @@ public sealed class GameUI : MonoBehaviour
         enemyAlive=false;
         // Ages are reset to their durations, which reads as already expired and shows no lingering
         // flash, burst or readout.
-        deathAge=-1f;hitAge=.28f;burstAge=.42f;judgementAge=objectJudgementAge=.7f;animationTime=0f;missAge=MissFeedbackDuration;floatSequence=spellSequence=lastHealthLossSerial=lastJudgementSerial=0;
+        deathAge=-1f;hitAge=HitDuration;burstAge=BurstDuration;judgementAge=objectJudgementAge=JudgementLifetime;animationTime=0f;missAge=MissFeedbackDuration;floatSequence=spellSequence=lastHealthLossSerial=lastJudgementSerial=0;
         pendingSpellKind=-1;runeReleaseAge=RuneReleaseDuration;releasedRuneName=null;parryRecoilAge=ParryRecoilDuration;
-        handsArt.RightHandOffset=Vector2.zero;handsArt.RightHandTracking=false;handsArt.LeftCastProgress=handsArt.RightCastProgress=-1f;leftArmCastAge=rightArmCastAge=0.42f;
+        handsArt.RightHandOffset=Vector2.zero;handsArt.RightHandTracking=false;handsArt.LeftCastProgress=handsArt.RightCastProgress=-1f;leftArmCastAge=rightArmCastAge=HandCastDuration;
         judgementText.text=objectJudgementText.text=wardDamageText.text=string.Empty;ClearFloatingLabels();
         SetEnemy(0,"THE FALLEN SOVEREIGN",true);
         timingArt.gameObject.SetActive(false);impactArt.Burst=0f;
@@ -816,7 +816,7 @@ public sealed class GameUI : MonoBehaviour
         float dt=Time.deltaTime;animationTime+=dt;
         // Cast ages are capped at 0.42 s, the value that reads as idle; the other ages grow freely
         // and are only compared against their durations.
-        hitAge+=dt;burstAge+=dt;judgementAge+=dt;missAge+=dt;runeReleaseAge+=dt;parryRecoilAge+=dt;leftArmCastAge=Mathf.Min(.42f,leftArmCastAge+dt);rightArmCastAge=Mathf.Min(.42f,rightArmCastAge+dt);comboPunchAge+=dt;
+        hitAge+=dt;burstAge+=dt;judgementAge+=dt;missAge+=dt;runeReleaseAge+=dt;parryRecoilAge+=dt;leftArmCastAge=Mathf.Min(HandCastDuration,leftArmCastAge+dt);rightArmCastAge=Mathf.Min(HandCastDuration,rightArmCastAge+dt);comboPunchAge+=dt;
         // Events are detected by serial changes rather than flags, so a snapshot repeated on later
         // frames does not retrigger the combo break, health loss or judgement.
         bool comboBreak=state.ComboBreakSerial!=lastComboBreakSerial;
@@ -872,7 +872,7 @@ public sealed class GameUI : MonoBehaviour
         bool motionPaused=!state.IsSealing && (state.IsRest || state.SongTime<0f);
         // Hit flash is 1 on the hit frame and fades linearly to 0 over 0.28 s. Example: hitAge
         // 0.14 gives 0.5.
-        float hitFlash=Mathf.Clamp01(1f-hitAge/.28f);
+        float hitFlash=Mathf.Clamp01(1f-hitAge/HitDuration);
         enemyArt.Phase=animationTime;enemyArt.BeatPhase=state.BeatPhase;
         enemyArt.SectionIntensity=state.SectionIntensity;
         enemyArt.BossAttackProgress=state.BossAttackProgress;
@@ -889,7 +889,7 @@ public sealed class GameUI : MonoBehaviour
         timingArt.gameObject.SetActive(false);
         rhythmArt.SetBossCastOrigin(enemyArt.GetBossCastOrigin());
         rhythmArt.Present(state,dt);
-        impactArt.Burst=Mathf.Clamp01(1f-burstAge/.42f);
+        impactArt.Burst=Mathf.Clamp01(1f-burstAge/BurstDuration);
         impactArt.Empowered=empoweredImpact;impactArt.RefreshGeometry();
         handsArt.Phase=animationTime;
         handsArt.Hit=hitFlash;
@@ -964,7 +964,7 @@ public sealed class GameUI : MonoBehaviour
         controller?.BeginDefeatAudio();
         handsArt.RightHandOffset=Vector2.zero;
         handsArt.RightHandTracking=false;
-        handsArt.LeftCastProgress=handsArt.RightCastProgress=-1f;leftArmCastAge=rightArmCastAge=0.42f;
+        handsArt.LeftCastProgress=handsArt.RightCastProgress=-1f;leftArmCastAge=rightArmCastAge=HandCastDuration;
         handsArt.rectTransform.anchoredPosition=handsOrigin;
         handsArt.rectTransform.localRotation=handsRotationOrigin;
         handsArt.rectTransform.localScale=handsScale;
@@ -1103,7 +1103,7 @@ public sealed class GameUI : MonoBehaviour
             handsArt.rectTransform.localScale=handsScale;
             handsArt.RightHandOffset=Vector2.zero;
             handsArt.RightHandTracking=false;
-            handsArt.LeftCastProgress=handsArt.RightCastProgress=-1f;leftArmCastAge=rightArmCastAge=0.42f;
+            handsArt.LeftCastProgress=handsArt.RightCastProgress=-1f;leftArmCastAge=rightArmCastAge=HandCastDuration;
             handsArt.Hit=0f;
             handsArt.Empowered=false;
             handsArt.RefreshGeometry();
@@ -1207,8 +1207,8 @@ public sealed class GameUI : MonoBehaviour
     public void SetEnemy(int variant,string enemyName,bool isBoss)
     {
         if(!IsBound)return;
-        enemyAlive=true;deathAge=-1f;hitAge=.28f;
-        burstAge=.42f;
+        enemyAlive=true;deathAge=-1f;hitAge=HitDuration;
+        burstAge=BurstDuration;
         if(concertGraphic!=null)
         {
             enemyArt.gameObject.SetActive(false);return;
@@ -1404,8 +1404,8 @@ public sealed class GameUI : MonoBehaviour
         if(judgementText!=null)judgementText.rectTransform.localScale=judgementScale;
         if(wardDamageText!=null)wardDamageText.rectTransform.localScale=wardDamageScale;
         if(rhythmArt!=null)rhythmArt.ResetEffects();
-        lastCombo=lastComboBreakSerial=brokenCombo=0;breakingCombo=false;comboPunchAge=.24f;comboPunchStrength=0f;
-        displayedHealth=targetHealth=recoveryMultiplier=1f;recentFlow=.5f;
+        lastCombo=lastComboBreakSerial=brokenCombo=0;breakingCombo=false;comboPunchAge=FeedbackPunchDuration;comboPunchStrength=0f;
+        displayedHealth=targetHealth=recoveryMultiplier=1f;recentFlow=InitialFlow;
         objectFeedbackLifetime=globalFeedbackLifetime=JudgementLifetime;
         healthDamagePending=false;objectJudgementOrigin=Vector2.zero;
     }
