@@ -435,7 +435,7 @@ namespace TheHitOrDie
         /// non-finite value leaves the offset unchanged. With a positive offset, a press must come
         /// that much later in audio time to land on the note.
         /// </summary>
-        public void SetInputOffset(float milliseconds) { if (Finite(milliseconds)) offsetSeconds = Clamp(milliseconds / 1000f, -MaximumOffsetSeconds, MaximumOffsetSeconds); }
+        public void SetInputOffset(float milliseconds) { if (Finite(milliseconds)) offsetSeconds = Clamp(milliseconds / MillisecondsPerSecond, -MaximumOffsetSeconds, MaximumOffsetSeconds); }
         /// <summary>
         /// Non-finite coordinates are stored as -1 and mark the pointer as outside the playfield.
         /// </summary>
@@ -807,7 +807,7 @@ namespace TheHitOrDie
             // Every judged component, including each slider tick, repeat and tail, is worth 300
             // toward accuracy. Accuracy is earned * 100 / possible, and 100 when nothing has been
             // judged: one Perfect and one miss give 300 / 600 * 100 = 50.
-            accuracyPossible += 300f; accuracyEarned += grade;
+            accuracyPossible += PerfectScore; accuracyEarned += grade;
             if (grade == PerfectScore) perfectHits++; else if (grade == AlrightScore) alrightHits++; else if (grade == EwScore) ewHits++; else misses++;
             // A grade of 0 counts as a miss here but does not reset the combo; callers break it
             // separately.
@@ -816,7 +816,7 @@ namespace TheHitOrDie
             // Perfect in a row scores 300 + 10 * 2 = 320, and every hit from combo 100 on gets
             // +200.
             combo++; bestCombo = Math.Max(bestCombo, combo); score += grade + Math.Min(combo, MaximumComboBonusCombo) * ComboScoreStep;
-            RecordQuality(grade / 300f);
+            RecordQuality(grade / (float)PerfectScore);
         }
 
         private void BreakCombo() { lastBrokenCombo = combo; comboBreakSerial++; combo = 0; RecordQuality(0f); }
@@ -986,7 +986,7 @@ namespace TheHitOrDie
         /// float rounding at a boundary from dropping a grade.
         /// </summary>
         private static int Grade(float error) { return Math.Abs(error) <= PerfectWindowSeconds + TimingTolerance ? PerfectScore : Math.Abs(error) <= AlrightWindowSeconds + TimingTolerance ? AlrightScore : Math.Abs(error) <= EwWindowSeconds + TimingTolerance ? EwScore : 0; }
-        private static string Label(int grade) { return grade == PerfectScore ? "PERFECT" : grade == AlrightScore ? "ALRIGHT" : grade == 100 ? "EW" : "MISS"; }
+        private static string Label(int grade) { return grade == PerfectScore ? "PERFECT" : grade == AlrightScore ? "ALRIGHT" : grade == EwScore ? "EW" : "MISS"; }
         private static bool Finite(float value) { return !float.IsNaN(value) && !float.IsInfinity(value); }
         private static float Clamp(float value, float minimum, float maximum) { return Math.Max(minimum, Math.Min(maximum, value)); }
 
