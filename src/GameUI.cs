@@ -196,7 +196,7 @@ public sealed class GameUI : MonoBehaviour
     {
         // 0.11 * 1080 = 118.8 design pixels around the cookie point (0.5, 0.47).
         radiusPixels = VoidRadiusNormalized * ArtboardHeight;
-        return new Vector2(0.5f, ConcertCookieNormalizedY);
+        return new Vector2(ConcertCookieNormalizedX, ConcertCookieNormalizedY);
     }
 
     private Vector2 GetTransitionFocal(RectTransform focal, Vector3 restingScale, out float radiusPixels)
