@@ -901,7 +901,7 @@ public sealed class GameUI : MonoBehaviour
         {
             foreach(RhythmCueView cue in state.Cues ?? Array.Empty<RhythmCueView>())
             {
-                if(cue==null || cue.Kind!=2 || !cue.Started || cue.Preview)
+                if(cue==null || cue.Kind!=RhythmNoteKind.Slider || !cue.Started || cue.Preview)
                     continue;
                 float cursorX;
                 float cursorY;
