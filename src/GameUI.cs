@@ -1351,12 +1351,12 @@ public sealed class GameUI : MonoBehaviour
 
         // Colour follows the target health, not the eased fill: at or below 0.3 rose, at or below
         // 0.6 gold, otherwise cyan.
-        Color critical=targetHealth<=LowHealthThreshold?Rose:targetHealth<=WarningHealthThreshold?Gold:Cyan;
+        Color healthColor=targetHealth<=LowHealthThreshold?Rose:targetHealth<=WarningHealthThreshold?Gold:Cyan;
         float miss=Punch(missAge);
         if(wardHealthFill!=null)
-            wardHealthFill.color=Color.Lerp(critical,Color.white,miss);
+            wardHealthFill.color=Color.Lerp(healthColor,Color.white,miss);
 
-        wardText.color=Color.Lerp(critical,Paper,miss);
+        wardText.color=Color.Lerp(healthColor,Paper,miss);
         // The beat pulse is (1 - phase)^3: 1 on the beat, 0.125 at half phase. It runs only while
         // the song plays outside rests with a live or sealing enemy.
         float beat=state.SongTime>=0f && !state.IsRest && (state.EnemyAlive || state.IsSealing)?Mathf.Pow(1f-Mathf.Repeat(state.BeatPhase,1f),WardBeatSharpness):0f;
