@@ -1311,9 +1311,9 @@ public sealed class GameUI : MonoBehaviour
         resultStats.text="<size="+ResultsScoreSize+">"+result.Score.ToString("0000000")+"</size>\n<size="+ResultsCaptionSize+"><color=#98A6C0>SCORE</color></size>\n\n<size="+ResultsBodySize+">"+result.Accuracy.ToString("0.00")+"% accuracy    ·    "+result.BestCombo+
             "× best combo\n\n<color=#83F3F2>Perfect  "+result.PerfectHits+"</color>    Alright  "+result.AlrightHits+"    Ew  "+result.EwHits+
             "    <color=#F79BAF>Miss  "+result.Misses+"</color></size>";
-        Vector2 focalCenter=GetResultsTransitionFocal(out float cathedralRadius);
+        Vector2 focalCenter=GetResultsTransitionFocal(out float focalRadius);
         // The results circle's focal point and radius hand off to the scene vignette.
-        SceneTransitionVignette.RevealResults(focalCenter,cathedralRadius);
+        SceneTransitionVignette.RevealResults(focalCenter,focalRadius);
     }
 
     public void RefreshHud(int score,int combo,float accuracy,float playerHealth,float enemyHealth)
