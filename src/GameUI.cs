@@ -1066,19 +1066,19 @@ public sealed class GameUI : MonoBehaviour
             ? 0f
             : Mathf.Clamp01(1f-attackLocal/DefeatVignetteDuration);
         impactArt.RefreshGeometry();
-        float shakeAge=attackLocal<0f
+        float shakeStrength=attackLocal<0f
             ? 0f
             : Mathf.Clamp01(1f-attackLocal/DefeatShakeDuration);
-        if(shakeAge>0f)
+        if(shakeStrength>0f)
         {
             // Different frequencies on x, y and rotation keep the shake from tracing a repeating
-            // line. Amplitude scales with shakeAge up to 26 pixels and 1.6 degrees.
+            // line. Amplitude scales with shakeStrength up to 26 pixels and 1.6 degrees.
             Vector2 shakeDirection=new Vector2(
                 Mathf.Sin(attackLocal*76f+1.2f),
                 Mathf.Cos(attackLocal*63f+0.4f));
-            stage.anchoredPosition=stageOrigin+shakeDirection*DefeatShakePixels*shakeAge;
+            stage.anchoredPosition=stageOrigin+shakeDirection*DefeatShakePixels*shakeStrength;
             stage.localRotation=stageRotationOrigin*Quaternion.Euler(
-                0f,0f,Mathf.Sin(attackLocal*84f)*DefeatShakeDegrees*shakeAge);
+                0f,0f,Mathf.Sin(attackLocal*84f)*DefeatShakeDegrees*shakeStrength);
         }
         else
         {
