@@ -275,7 +275,7 @@ public sealed class ArcaneRhythmGraphic : MaskableGraphic
         // This maps 1920×1080 reference pixels onto the rect with y flipped, so y 0 is the top
         // edge. Point (960,540) lands at the rect centre.
         vertex.position = new Vector3(bounds.xMin + point.x / 1920f * bounds.width, bounds.yMax - point.y / 1080f * bounds.height, 0f);
-        vertex.color = (Color32)(tint * color);
+        vertex.color = tint * color;
         mesh.AddVert(vertex);
         return mesh.currentVertCount - 1;
     }
