@@ -558,11 +558,11 @@ public sealed class GameUI : MonoBehaviour
         // The surround group holds every battle and results graphic plus pause graphics that are
         // not the circle, title or buttons. Those controls form a separate group that fades on its
         // own.
-        Graphic[] completeSurface = gameUI.GetComponentsInChildren<Graphic>(true);
+        Graphic[] battleSurface = gameUI.GetComponentsInChildren<Graphic>(true);
         Graphic[] resultSurface = resultRoot.GetComponentsInChildren<Graphic>(true);
         Graphic[] pauseSurface = pauseUI.GetComponentsInChildren<Graphic>(true);
 
-        foreach (Graphic graphic in completeSurface)
+        foreach (Graphic graphic in battleSurface)
         {
             if (graphic == null)
                 continue;
