@@ -315,33 +315,33 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
 
         // Motion code 1 makes the cape follow the cloth wave, while torso pieces use 0 and stay
         // rigid apart from body sway.
-        CharacterBossFill(CharacterBossCape,CharacterBossShadow,1);
-        CharacterBossOutline(CharacterBossCape,Alpha(CharacterBossSteel,.65f),CharacterBossEdgeWidth,1);
+        CharacterBossFill(CharacterBossCape,CharacterBossShadow,CharacterBossCloth);
+        CharacterBossOutline(CharacterBossCape,Alpha(CharacterBossSteel,.65f),CharacterBossEdgeWidth,CharacterBossCloth);
         for(int mirror=0;mirror<2;mirror++)
         {
             bool flip=mirror==1;
-            CharacterBossFill(CharacterBossCapeFold,order,1,flip);
+            CharacterBossFill(CharacterBossCapeFold,order,CharacterBossCloth,flip);
             CharacterBossSeam(new Vector2(833,478),new Vector2(817,638),new Vector2(796,802),
-                new Vector2(769,868),CharacterBossSeamWidth,CharacterBossGoldDark,1,flip);
+                new Vector2(769,868),CharacterBossSeamWidth,CharacterBossGoldDark,CharacterBossCloth,flip);
         }
 
-        CharacterBossFill(CharacterBossSkirt,CharacterBossShadow,1);
-        CharacterBossFill(CharacterBossSkirtFold,CharacterBossFabric,1);
+        CharacterBossFill(CharacterBossSkirt,CharacterBossShadow,CharacterBossCloth);
+        CharacterBossFill(CharacterBossSkirtFold,CharacterBossFabric,CharacterBossCloth);
         // The same fold is drawn twice. It appears once plain on the left and once in the order
         // colour mirrored on the right.
-        CharacterBossFill(CharacterBossSkirtFold,order,1,true);
+        CharacterBossFill(CharacterBossSkirtFold,order,CharacterBossCloth,true);
         CharacterBossSeam(new Vector2(959,591),new Vector2(964,681),new Vector2(960,792),
-            new Vector2(961,869),CharacterBossSeamWidth,CharacterBossSteelDark,1);
+            new Vector2(961,869),CharacterBossSeamWidth,CharacterBossSteelDark,CharacterBossCloth);
 
         for(int side=0;side<2;side++)
         {
             bool mirror=side==1;
-            CharacterBossFill(CharacterBossCoat,order,1,mirror);
-            CharacterBossFill(CharacterBossCoatLight,highlight,1,mirror);
+            CharacterBossFill(CharacterBossCoat,order,CharacterBossCloth,mirror);
+            CharacterBossFill(CharacterBossCoatLight,highlight,CharacterBossCloth,mirror);
             CharacterBossSeam(new Vector2(905,558),new Vector2(900,667),new Vector2(888,786),new Vector2(870,826),
-                2f,CharacterBossGoldDark,1,mirror);
+                2f,CharacterBossGoldDark,CharacterBossCloth,mirror);
             CharacterBossSeam(new Vector2(870,826),new Vector2(855,846),new Vector2(839,858),new Vector2(819,868),
-                CharacterBossSeamWidth,trim,1,mirror);
+                CharacterBossSeamWidth,trim,CharacterBossCloth,mirror);
             CharacterBossDrawArm(mirror,magic,trim);
         }
 
@@ -350,18 +350,18 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         for(int side=0;side<2;side++)
         {
             bool right=side==1;
-            CharacterBossFill(CharacterBossBreastplate,CharacterBossSteel,0,right);
-            CharacterBossFill(CharacterBossPlateBevel,CharacterBossSteelLight,0,right);
+            CharacterBossFill(CharacterBossBreastplate,CharacterBossSteel,CharacterBossStill,right);
+            CharacterBossFill(CharacterBossPlateBevel,CharacterBossSteelLight,CharacterBossStill,right);
             CharacterBossSeam(new Vector2(900,467),new Vector2(907,483),new Vector2(920,496),
-                new Vector2(930,502),CharacterBossSeamWidth,CharacterBossInk,0,right);
-            CharacterBossFill(CharacterBossWaistPlate,CharacterBossSteel,0,right);
+                new Vector2(930,502),CharacterBossSeamWidth,CharacterBossInk,CharacterBossStill,right);
+            CharacterBossFill(CharacterBossWaistPlate,CharacterBossSteel,CharacterBossStill,right);
             CharacterBossSeam(new Vector2(920,544),new Vector2(931,551),new Vector2(946,553),
-                new Vector2(955,552),CharacterBossSeamWidth,CharacterBossSteelLight,0,right);
-            CharacterBossFill(CharacterBossStole,CharacterBossShadow,1,right);
+                new Vector2(955,552),CharacterBossSeamWidth,CharacterBossSteelLight,CharacterBossStill,right);
+            CharacterBossFill(CharacterBossStole,CharacterBossShadow,CharacterBossCloth,right);
             CharacterBossSeam(new Vector2(905,432),new Vector2(909,526),new Vector2(898,695),
-                new Vector2(881,782),2f,trim,1,right);
+                new Vector2(881,782),2f,trim,CharacterBossCloth,right);
             CharacterBossSeam(new Vector2(911,440),new Vector2(915,534),new Vector2(904,692),
-                new Vector2(887,779),.8f,CharacterBossGoldDark,1,right);
+                new Vector2(887,779),.8f,CharacterBossGoldDark,CharacterBossCloth,right);
             CharacterBossDrawShoulder(right,trim);
         }
 
@@ -429,21 +429,21 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
 
     void CharacterBossDrawShoulder(bool mirror,Color trim)
     {
-        CharacterBossFill(CharacterBossShoulder,CharacterBossInk,0,mirror);
-        CharacterBossFill(CharacterBossShoulderInset,CharacterBossSteel,0,mirror);
-        CharacterBossFill(CharacterBossShoulderLip,CharacterBossSteelDark,0,mirror);
+        CharacterBossFill(CharacterBossShoulder,CharacterBossInk,CharacterBossStill,mirror);
+        CharacterBossFill(CharacterBossShoulderInset,CharacterBossSteel,CharacterBossStill,mirror);
+        CharacterBossFill(CharacterBossShoulderLip,CharacterBossSteelDark,CharacterBossStill,mirror);
         CharacterBossSeam(new Vector2(787,439),new Vector2(808,416),new Vector2(840,402),
-            new Vector2(871,416),2f,CharacterBossSteelLight,0,mirror);
+            new Vector2(871,416),2f,CharacterBossSteelLight,CharacterBossStill,mirror);
         CharacterBossSeam(new Vector2(782,451),new Vector2(807,471),new Vector2(841,469),
-            new Vector2(875,440),2f,trim,0,mirror);
+            new Vector2(875,440),2f,trim,CharacterBossStill,mirror);
         CharacterBossSeam(new Vector2(812,440),new Vector2(825,428),new Vector2(843,422),
-            new Vector2(854,424),CharacterBossSeamWidth,CharacterBossSteelDark,0,mirror);
-        Vector2 maker=CharacterBossDetailPoint(new Vector2(839,417),0,mirror);
+            new Vector2(854,424),CharacterBossSeamWidth,CharacterBossSteelDark,CharacterBossStill,mirror);
+        Vector2 maker=CharacterBossDetailPoint(new Vector2(839,417),CharacterBossStill,mirror);
         CharacterBossDiamond(maker,2f,CharacterBossGoldLight);
         if(Sovereign)
         {
             CharacterBossSeam(new Vector2(798,438),new Vector2(817,419),new Vector2(839,414),
-                new Vector2(861,419),CharacterBossSeamWidth,CharacterBossGoldLight,0,mirror);
+                new Vector2(861,419),CharacterBossSeamWidth,CharacterBossGoldLight,CharacterBossStill,mirror);
         }
     }
 
@@ -454,7 +454,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         CharacterBossFill(CharacterBossHoodLight,CharacterBossFabricLight);
         CharacterBossFill(CharacterBossHoodOpening,CharacterBossInk);
         CharacterBossFill(CharacterBossHoodTrim,CharacterBossGoldDark);
-        CharacterBossFill(CharacterBossHoodTrim,CharacterBossSteelDark,0,true);
+        CharacterBossFill(CharacterBossHoodTrim,CharacterBossSteelDark,CharacterBossStill,true);
         CharacterBossSeam(new Vector2(958,277),new Vector2(927,308),new Vector2(908,345),
             new Vector2(905,374),CharacterBossSeamWidth,trim);
         CharacterBossSeam(new Vector2(962,277),new Vector2(993,308),new Vector2(1012,345),
@@ -466,11 +466,11 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         for(int side=0;side<2;side++)
         {
             bool left=side==1;
-            CharacterBossFill(CharacterBossBrow,CharacterBossInk,0,left);
-            CharacterBossFill(CharacterBossEye,Alpha(magic,.85f),0,left);
-            CharacterBossFill(CharacterBossCheek,CharacterBossMaskLight,0,left);
+            CharacterBossFill(CharacterBossBrow,CharacterBossInk,CharacterBossStill,left);
+            CharacterBossFill(CharacterBossEye,Alpha(magic,.85f),CharacterBossStill,left);
+            CharacterBossFill(CharacterBossCheek,CharacterBossMaskLight,CharacterBossStill,left);
             CharacterBossSeam(new Vector2(943,382),new Vector2(947,388),new Vector2(952,393),
-                new Vector2(957,395),.9f,CharacterBossMaskShade,0,left);
+                new Vector2(957,395),.9f,CharacterBossMaskShade,CharacterBossStill,left);
         }
         CharacterBossSeam(new Vector2(958,343),new Vector2(957,351),new Vector2(954,360),
             new Vector2(955,367),1.5f,CharacterBossMaskLight);
@@ -521,9 +521,9 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
             {
                 bool right=side==1;
                 CharacterBossSeam(new Vector2(935,481),new Vector2(919,466),new Vector2(924,442),
-                    new Vector2(907,432),1.1f,Alpha(magic,finale*.65f),0,right);
+                    new Vector2(907,432),1.1f,Alpha(magic,finale*.65f),CharacterBossStill,right);
                 CharacterBossSeam(new Vector2(925,539),new Vector2(933,582),new Vector2(909,601),
-                    new Vector2(916,642),1f,Alpha(CharacterBossGoldLight,finale*.6f),1,right);
+                    new Vector2(916,642),1f,Alpha(CharacterBossGoldLight,finale*.6f),CharacterBossCloth,right);
             }
         }
         // Everything after this only runs while dissolving.
