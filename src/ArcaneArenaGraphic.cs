@@ -480,7 +480,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         CharacterBossSeam(new Vector2(957,398),new Vector2(961,400),new Vector2(965,399),
             new Vector2(968,396),1f,CharacterBossMaskLight);
         CharacterBossDiamond(new Vector2(960,297),4f,trim);
-        CharacterBossDiamond(new Vector2(960,297),CharacterBossEdgeWidth,CharacterBossSilver);
+        CharacterBossDiamond(new Vector2(960,297),1.6f,CharacterBossSilver);
     }
 
     void CharacterBossDrawJewel(Color magic,Color trim)
@@ -568,7 +568,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         // Squaring the weight keeps the upper cloth nearly fixed. At y 720 the weight is 0.5, so
         // only a quarter of the wave (up to 2.75) and of the recoil impulse reaches that point.
         point.x+=(wave*CharacterBossClothTravel+impulse)*start*start;
-        point.y+=Mathf.Sin(Phase*CharacterBossEdgeWidth+(point.x-Chest.x)*.014f)*3f*start;
+        point.y+=Mathf.Sin(Phase*1.6f+(point.x-Chest.x)*.014f)*3f*start;
         // While dissolving, the lower cloth spreads sideways away from the chest line, by up to 5%
         // of the point's distance from x 960.
         point.x+=(point.x-Chest.x)*Mathf.Clamp01(Dissolve)*start*.05f;
@@ -874,7 +874,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         CharacterShape(upper,CharacterUpperLeather,CharacterLeatherLight,CharacterLeatherDark);
         CharacterShape(upper,CharacterUpperPanel,CharacterLeather,CharacterLeatherDark);
         CharacterLocalLine(upper,-42,10,-32,160,2f,Alpha(CharacterTrim,.5f));
-        CharacterLocalLine(upper,32,25,CharacterShoulderInset,155,1.2f,Alpha(CharacterSteelLight,.22f));
+        CharacterLocalLine(upper,32,25,30,155,1.2f,Alpha(CharacterSteelLight,.22f));
 
         // Leather sleeve, steel bracer and compact forearm guards; the whole
         // forearm turns automatically with the bone rather than only the wrist.
@@ -886,7 +886,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         CharacterShape(fore,CharacterBracerFace,CharacterSteel,CharacterSteelShadow);
         CharacterShape(fore,CharacterBracerInlay,CharacterLeather,CharacterLeatherDark);
         CharacterLocalLine(fore,-32,46,-28,177,2.2f,Alpha(CharacterSteelLight,.8f));
-        CharacterLocalLine(fore,CharacterShoulderInset,51,23,176,1.4f,Alpha(CharacterTrimLight,.55f));
+        CharacterLocalLine(fore,30,51,23,176,1.4f,Alpha(CharacterTrimLight,.55f));
         CharacterLocalLine(fore,-12,61,-9,163,1.4f,Alpha(magic,.46f));
         CharacterLocalLine(fore,-9,163,-2,175,1.4f,Alpha(magic,.46f));
         CharacterEllipse(fore,new Vector2(-29,46),Vector2.one*3,CharacterTrimLight,CharacterTrimShadow);
@@ -905,16 +905,16 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         CharacterShape(wrist,CharacterPalmPlate,CharacterSteel,CharacterSteelShadow);
         CharacterLocalLine(wrist,-25,35,-25,48,1.5f,Alpha(CharacterSteelLight,.8f));
         CharacterLocalLine(wrist,-25,48,-15,57,1.5f,Alpha(CharacterSteelLight,.8f));
-        CharacterKnuckle(wrist,-20,68,CharacterBossClothTravel,8);
-        CharacterKnuckle(wrist,0,71,CharacterBossClothTravel,8);
+        CharacterKnuckle(wrist,-20,68,11,8);
+        CharacterKnuckle(wrist,0,71,11,8);
         CharacterKnuckle(wrist,23,64,10,8);
         CharacterKnuckle(wrist,39,47,8,7);
-        CharacterEllipse(wrist,new Vector2(-5,44),new Vector2(CharacterBossClothTravel,13),CharacterTrim,CharacterTrimShadow);
+        CharacterEllipse(wrist,new Vector2(-5,44),new Vector2(11,13),CharacterTrim,CharacterTrimShadow);
         CharacterEllipse(wrist,new Vector2(-5,44),new Vector2(8,10),CharacterInk,CharacterSteelShadow);
         CharacterLocalLine(wrist,-5,37,-10,44,1.5f,magic);
         CharacterLocalLine(wrist,-10,44,-5,50,1.5f,magic);
-        CharacterLocalLine(wrist,-5,50,0,43,1.5f,Alpha(magic,CharacterEdgeSoftness));
-        CharacterLocalLine(wrist,0,43,-5,37,1.5f,Alpha(magic,CharacterEdgeSoftness));
+        CharacterLocalLine(wrist,-5,50,0,43,1.5f,Alpha(magic,.65f));
+        CharacterLocalLine(wrist,0,43,-5,37,1.5f,Alpha(magic,.65f));
 
         CharacterShape(wrist,CharacterCuffOutline,CharacterInk,CharacterInk);
         CharacterShape(wrist,CharacterCuffRim,CharacterTrimLight,CharacterTrimShadow);
@@ -924,7 +924,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         CharacterLocalLine(wrist,-31,17,28,17,1.5f,Alpha(CharacterTrimLight,.6f));
         CharacterEllipse(wrist,new Vector2(-33,-5),Vector2.one*3.6f,CharacterTrimLight,CharacterTrimShadow);
         CharacterEllipse(wrist,new Vector2(33,-5),Vector2.one*3.6f,CharacterTrimLight,CharacterTrimShadow);
-        CharacterLocalLine(wrist,-17,-14,-17,10,2f,Alpha(magic,CharacterEdgeSoftness));
+        CharacterLocalLine(wrist,-17,-14,-17,10,2f,Alpha(magic,.65f));
         CharacterLocalLine(wrist,18,-14,18,10,2f,Alpha(magic,.4f));
 
         // Fingertip magic glows while a cast is in progress.
@@ -1020,7 +1020,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         CharacterEllipse(frame,new Vector2(x,y),new Vector2(width,height),
             CharacterSteel,CharacterSteelShadow);
         CharacterLocalLine(frame,x-width*.6f,y+height*.5f,x+width*.4f,
-            y+height*CharacterEdgeSoftness,1.1f,Alpha(CharacterSteelLight,.7f));
+            y+height*.65f,1.1f,Alpha(CharacterSteelLight,.7f));
     }
 
     void CharacterLocalLine(CharacterPartFrame frame,float ax,float ay,float bx,float by,
@@ -1156,10 +1156,10 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         Vector2 origin=point-shoulder;
         Vector2 rotated=shoulder+new Vector2(origin.x*Mathf.Cos(angle)-origin.y*Mathf.Sin(angle),
             origin.x*Mathf.Sin(angle)+origin.y*Mathf.Cos(angle));
-        // At the strike peak the posed point is also pushed outward by CharacterShoulderInset
-        // units and lifted by MaximumBossHover units.
-        return rotated+new Vector2((mirror?1f:-1f)*strike*CharacterShoulderInset,
-            -strike*MaximumBossHover);
+        // At the strike peak the posed point is also pushed outward by 30 units and lifted by 14
+        // units.
+        return rotated+new Vector2((mirror?1f:-1f)*strike*30f,
+            -strike*14f);
     }
 
     /// <summary>
@@ -1212,7 +1212,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         // The arm band covers y 410–535. Its half-width narrows from 230 at the top to 170 at the
         // bottom.
         bool arms=y>=410&&y<=535&&
-            Mathf.Abs(dx)<=Mathf.Lerp(230,CharacterFingertipLength,(y-410)/125);
+            Mathf.Abs(dx)<=Mathf.Lerp(230,170,(y-410)/125);
         bool head=y>=220&&y<310&&Mathf.Abs(dx)<85;
         // These tests use the unposed layout. Sway, recoil, the arm swing and the finale drop do
         // not move them.
