@@ -680,9 +680,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
             Vector2 end=new Vector2(curves[source+4],curves[source+5]);
             for(int sample=0;sample<CharacterBossCurveSamples;sample++)
             {
-                // The index i*6 works only because CharacterBossCurveSamples is also 6. Changing
-                // the sample count alone would leave gaps or overwrite points.
-                contour[i*6+sample]=CharacterBossBezier(start,control,control2,end,
+                contour[i*CharacterBossCurveSamples+sample]=CharacterBossBezier(start,control,control2,end,
                     sample/(float)CharacterBossCurveSamples);
             }
             start=end;
@@ -1181,9 +1179,8 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
             local.x*Mathf.Sin(torsoTurn)+local.y*Mathf.Cos(torsoTurn))*scale;
         // As the finale runs to 1, the figure is squashed vertically by 12% and drops 55 units.
         local.y*=1f-BossFinaleProgress*.12f;
-        // The sway amplitudes here are written as literals: ±36 horizontally and ±14 vertically.
-        return Chest+local+new Vector2(Mathf.Sin(Phase*1.15f)*36+Hit*10-ParryRecoil*30,
-            Mathf.Sin(Phase*1.8f)*14-Hit*12+BossFinaleProgress*55);
+        return Chest+local+new Vector2(Mathf.Sin(Phase*1.15f)*MaximumBossSway+Hit*10-ParryRecoil*30,
+            Mathf.Sin(Phase*1.8f)*MaximumBossHover-Hit*12+BossFinaleProgress*55);
     }
 
     // Gem instances use these points rather than guessing from fixed hand art.
@@ -1531,7 +1528,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         Color lane=Staggered?Gold:Cyan;
         Ring(Chest,LandingRadius,2.2f,Alpha(lane,.76f));
         if(Approach<0)return;
-        float radius=Mathf.Lerp(195,76.98376f,Mathf.Clamp01(Approach));
+        float radius=Mathf.Lerp(195,LandingRadius,Mathf.Clamp01(Approach));
         Ring(Chest,radius,10,Alpha(lane,.09f));
         Ring(Chest,radius,2.5f,Alpha(lane,.94f));
         // The extra glow only appears over the last tenth, and its alpha rises to 0.08.
@@ -1583,9 +1580,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
             if(layer==2){inner=radius+width*.5f;outer=inner+1.1f;}
             for(int i=0;i<RingSegments;i++)
             {
-                // The angle step is written as 96, which matches RingSegments. Changing only one
-                // of them would leave a gap or an overlap.
-                float a=i*Mathf.PI*2/96,b=(i+1)*Mathf.PI*2/96;
+                float a=i*Mathf.PI*2/RingSegments,b=(i+1)*Mathf.PI*2/RingSegments;
                 Vector2 a0=new Vector2(Mathf.Cos(a),Mathf.Sin(a)),b0=new Vector2(Mathf.Cos(b),Mathf.Sin(b));
                 Color clear=Alpha(tint,0);
                 Four(center+a0*inner,center+b0*inner,center+b0*outer,center+a0*outer,
