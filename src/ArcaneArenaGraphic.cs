@@ -438,8 +438,7 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
             new Vector2(875,440),2f,trim,CharacterBossStill,mirror);
         CharacterBossSeam(new Vector2(812,440),new Vector2(825,428),new Vector2(843,422),
             new Vector2(854,424),CharacterBossSeamWidth,CharacterBossSteelDark,CharacterBossStill,mirror);
-        Vector2 maker=CharacterBossDetailPoint(new Vector2(839,417),CharacterBossStill,mirror);
-        CharacterBossDiamond(maker,2f,CharacterBossGoldLight);
+        CharacterBossDiamond(CharacterBossDetailPoint(new Vector2(839,417),CharacterBossStill,mirror),2f,CharacterBossGoldLight);
         if(Sovereign)
         {
             CharacterBossSeam(new Vector2(798,438),new Vector2(817,419),new Vector2(839,414),
