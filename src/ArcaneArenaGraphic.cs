@@ -464,12 +464,12 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         CharacterBossOutline(CharacterBossFace,CharacterBossSteelDark,CharacterBossSeamWidth);
         for(int side=0;side<2;side++)
         {
-            bool left=side==1;
-            CharacterBossFill(CharacterBossBrow,CharacterBossInk,CharacterBossStill,left);
-            CharacterBossFill(CharacterBossEye,Alpha(magic,.85f),CharacterBossStill,left);
-            CharacterBossFill(CharacterBossCheek,CharacterBossMaskLight,CharacterBossStill,left);
+            bool right=side==1;
+            CharacterBossFill(CharacterBossBrow,CharacterBossInk,CharacterBossStill,right);
+            CharacterBossFill(CharacterBossEye,Alpha(magic,.85f),CharacterBossStill,right);
+            CharacterBossFill(CharacterBossCheek,CharacterBossMaskLight,CharacterBossStill,right);
             CharacterBossSeam(new Vector2(943,382),new Vector2(947,388),new Vector2(952,393),
-                new Vector2(957,395),.9f,CharacterBossMaskShade,CharacterBossStill,left);
+                new Vector2(957,395),.9f,CharacterBossMaskShade,CharacterBossStill,right);
         }
         CharacterBossSeam(new Vector2(958,343),new Vector2(957,351),new Vector2(954,360),
             new Vector2(955,367),1.5f,CharacterBossMaskLight);
@@ -561,16 +561,16 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         }
         if(motion!=CharacterBossCloth)return point;
         // Cloth weight is 0 above y 540 and reaches 1 at y 900.
-        float start=Mathf.Clamp01((point.y-CharacterBossClothStart)/CharacterBossClothLength);
-        float wave=Mathf.Sin(Phase*1.4f-start*2.6f);
+        float weight=Mathf.Clamp01((point.y-CharacterBossClothStart)/CharacterBossClothLength);
+        float wave=Mathf.Sin(Phase*1.4f-weight*2.6f);
         float impulse=ParryRecoil*10f+Hit*4f;
         // Squaring the weight keeps the upper cloth nearly fixed. At y 720 the weight is 0.5, so
         // only a quarter of the wave (up to 2.75) and of the recoil impulse reaches that point.
-        point.x+=(wave*CharacterBossClothTravel+impulse)*start*start;
-        point.y+=Mathf.Sin(Phase*1.6f+(point.x-Chest.x)*.014f)*3f*start;
+        point.x+=(wave*CharacterBossClothTravel+impulse)*weight*weight;
+        point.y+=Mathf.Sin(Phase*1.6f+(point.x-Chest.x)*.014f)*3f*weight;
         // While dissolving, the lower cloth spreads sideways away from the chest line, by up to 5%
         // of the point's distance from x 960.
-        point.x+=(point.x-Chest.x)*Mathf.Clamp01(Dissolve)*start*.05f;
+        point.x+=(point.x-Chest.x)*Mathf.Clamp01(Dissolve)*weight*.05f;
         return point;
     }
 
@@ -795,9 +795,9 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         // The wrist sits CharacterFingertipLength (170) back from the fingertip along the hand
         // direction.
         Vector2 wrist=target-direction*CharacterFingertipLength;
-        Vector2 origin=wrist-shoulder;
-        float length=origin.magnitude;
-        Vector2 reach=length>.001f?origin/length:direction;
+        Vector2 toWrist=wrist-shoulder;
+        float length=toWrist.magnitude;
+        Vector2 reach=length>.001f?toWrist/length:direction;
         // Clamping keeps the wrist between 52 and 418 from the shoulder, inside what the 205 and
         // 225 bones can span. When the clamp applies, the hand moves to the reachable point and no
         // longer meets the target.
@@ -925,9 +925,9 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         CharacterLocalLine(wrist,18,-14,18,10,2f,Alpha(magic,.4f));
 
         // Fingertip magic glows while a cast is in progress.
-        float cast=right?RightCastProgress:LeftCastProgress;
+        float progress=right?RightCastProgress:LeftCastProgress;
         // This uses the same 0→1→0 pulse as the arm solve, so the glow peaks with the recoil.
-        float pulse=cast<0?0:Mathf.Sin(Mathf.Clamp01(cast)*Mathf.PI);
+        float pulse=progress<0?0:Mathf.Sin(Mathf.Clamp01(progress)*Mathf.PI);
         // A tracked right hand gets a fixed extra 0.1 glow alpha.
         float tracking=right&&RightHandTracking?.1f:0f;
         Vector2 tip=wrist.Point(0,CharacterFingertipLength);
@@ -1150,9 +1150,9 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
         float strike=BossAttackProgress<.7f?0f:
             Mathf.Sin(Mathf.Clamp01((BossAttackProgress-.7f)/.3f)*Mathf.PI);
         float angle=(mirror?-1f:1f)*(cast*108f-strike*38f+Mathf.Sin(Phase*2.2f)*5f+ParryRecoil*22f)*Mathf.Deg2Rad;
-        Vector2 origin=point-shoulder;
-        Vector2 rotated=shoulder+new Vector2(origin.x*Mathf.Cos(angle)-origin.y*Mathf.Sin(angle),
-            origin.x*Mathf.Sin(angle)+origin.y*Mathf.Cos(angle));
+        Vector2 local=point-shoulder;
+        Vector2 rotated=shoulder+new Vector2(local.x*Mathf.Cos(angle)-local.y*Mathf.Sin(angle),
+            local.x*Mathf.Sin(angle)+local.y*Mathf.Cos(angle));
         // At the strike peak the posed point is also pushed outward by 30 units and lifted by 14
         // units.
         return rotated+new Vector2((mirror?1f:-1f)*strike*30f,
@@ -1593,9 +1593,9 @@ public sealed class ArcaneArenaGraphic : MaskableGraphic
     /// </summary>
     void Glow(Vector2 center,Vector2 radius,Color tint)
     {
-        int b=mesh.currentVertCount;Vertex(center,tint);
+        int first=mesh.currentVertCount;Vertex(center,tint);
         for(int i=0;i<=40;i++){float a=i*Mathf.PI*2/40;Vertex(center+new Vector2(Mathf.Cos(a)*radius.x,Mathf.Sin(a)*radius.y),Alpha(tint,0));}
-        for(int i=0;i<40;i++)mesh.AddTriangle(b,b+i+1,b+i+2);
+        for(int i=0;i<40;i++)mesh.AddTriangle(first,first+i+1,first+i+2);
     }
 
     void Diamond(Vector2 p,float radius,Color tint)
