@@ -231,7 +231,7 @@ public sealed class RhythmNoteView : MaskableGraphic
         if (board == null) board = (RectTransform)transform;
 
         // Kind 2 is treated as a slider here and in Point.
-        bool slider = cue.Kind == 2;
+        bool slider = cue.Kind == RhythmNoteKind.Slider;
         bool sliderActive = slider && cue.Started;
         bool sliderReturned = sliderActive && cue.Progress >= 1f;
         float reveal = CueRevealProgress(cue);
@@ -559,7 +559,7 @@ public sealed class RhythmNoteView : MaskableGraphic
 
     private static Vector2 Point(RhythmCueView cue, float progress)
     {
-        if (cue.Kind != 2) return new Vector2(cue.X, cue.Y);
+        if (cue.Kind != RhythmNoteKind.Slider) return new Vector2(cue.X, cue.Y);
         float x, y;
         if (cue.Path != null && cue.Path.Length >= 2)
         {
