@@ -249,8 +249,8 @@ public sealed class RhythmNoteView : MaskableGraphic
         // reset to the fill's own alpha.
         Color headFill = Color.Lerp(DarkHeadFill, markerColor, 0.18f);
         headFill.a = DarkHeadFill.a;
-        Show(headBase, ShapeKind.Disc, headShown, headPoint, 76.98376f, WithAlpha(headFill, headVisibility * reveal));
-        Show(headOverlay, ShapeKind.Ring, headShown, headPoint, 76.98376f, WithAlpha(markerColor, headVisibility * reveal));
+        Show(headBase, ShapeKind.Disc, headShown, headPoint, RhythmPatternMath.TargetRadius, WithAlpha(headFill, headVisibility * reveal));
+        Show(headOverlay, ShapeKind.Ring, headShown, headPoint, RhythmPatternMath.TargetRadius, WithAlpha(markerColor, headVisibility * reveal));
         if (number != null)
         {
             bool numberVisible = headShown;
@@ -280,17 +280,17 @@ public sealed class RhythmNoteView : MaskableGraphic
         }
 
         float approach = Mathf.Clamp01(cue.Approach);
-        float ringRadius = Mathf.Lerp(230.95126f, 76.98376f, approach);
+        float ringRadius = Mathf.Lerp(RhythmPatternMath.TargetRadius * ApproachRadiusMultiplier, RhythmPatternMath.TargetRadius, approach);
         // Stays opaque until the last 3.9% of approach, then fades. Example: approach 0.99 gives
         // about 0.26.
         float ringOpacity = Mathf.Clamp01(((1f - approach) * 0.9f) / ApproachRingFadeSeconds);
         Show(approachRing, ShapeKind.Ring, !cue.Started && approach < 1f, headPoint, ringRadius, WithAlpha(markerColor, reveal * ringOpacity));
 
         Vector2 endPoint = slider ? Point(cue, 1f) : headPoint;
-        Show(tail, ShapeKind.Ring, slider && !sliderReturned && !IsTailAtUpcomingReversal(cue), endPoint, 76.98376f, WithAlpha(markerColor, 0.78f * reveal));
-        Show(sliderBall, ShapeKind.Disc, sliderActive && !sliderReturned, point, 57.737816f, markerColor);
+        Show(tail, ShapeKind.Ring, slider && !sliderReturned && !IsTailAtUpcomingReversal(cue), endPoint, RhythmPatternMath.TargetRadius, WithAlpha(markerColor, 0.78f * reveal));
+        Show(sliderBall, ShapeKind.Disc, sliderActive && !sliderReturned, point, RhythmPatternMath.TargetRadius * BallRadiusMultiplier, markerColor);
         // Fallback radius when the cue supplies none.
-        float followRadius = cue.FollowRadius > 0f ? cue.FollowRadius : 240.18932f;
+        float followRadius = cue.FollowRadius > 0f ? cue.FollowRadius : RhythmPatternMath.FollowRadius;
         Show(followCircle, ShapeKind.Ring, sliderActive && !sliderReturned, point, followRadius, WithAlpha(White, cue.Tracking ? 0.96f : 0.74f));
         PresentSliderTicks(cue, slider && !sliderReturned);
 
@@ -479,7 +479,7 @@ public sealed class RhythmNoteView : MaskableGraphic
             // Ticks close to the next reversal are hidden to keep clear of it.
             bool nearReverse = IsNearUpcomingReversal(cue, tickProgress);
             if (!unreached || nearReverse) { SetShape(ticks[i], ShapeKind.TickRing, White, false); continue; }
-            Show(ticks[i], ShapeKind.TickRing, true, Point(cue, tickProgress), 5.773782f, WithAlpha(White, 0.9f * CueRevealProgress(cue)));
+            Show(ticks[i], ShapeKind.TickRing, true, Point(cue, tickProgress), RhythmPatternMath.TargetRadius * TickRadiusMultiplier, WithAlpha(White, 0.9f * CueRevealProgress(cue)));
         }
     }
 
