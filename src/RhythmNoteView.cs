@@ -335,7 +335,7 @@ public sealed class RhythmNoteView : MaskableGraphic
             if (slot.kind == ShapeKind.Disc) AddDisc(helper, center, xAxis, yAxis, radiusX, radiusY, edgeFeather, slot.tint);
             else
             {
-                float lineWidth = (slot.kind == ShapeKind.TickRing ? TickLineWidthPixels : 2f) * scale;
+                float lineWidth = (slot.kind == ShapeKind.TickRing ? TickLineWidthPixels : ShapeLineWidthPixels) * scale;
                 AddRing(helper, center, xAxis, yAxis, radiusX, radiusY, lineWidth, edgeFeather, slot.tint);
             }
         }
