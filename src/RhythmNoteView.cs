@@ -130,7 +130,7 @@ public sealed class RhythmNoteView : MaskableGraphic
     /// </summary>
     private const int CircleSlotCount = 6; // Head base/overlay, approach, tail, slider ball, follow circle.
     private const int ShapeSegmentCount = 64;
-    private const int ShapeBandCount = 4;
+    private const int RingVerticesPerStep = 4;
     private const int MaximumVisibleTicks = 5;
     private const float ApproachRadiusMultiplier = 3f;
     private const float ApproachRingFadeSeconds = 0.035f;
@@ -623,7 +623,7 @@ public sealed class RhythmNoteView : MaskableGraphic
             int previous = start + (step - 1) * 4, current = start + step * 4;
             // Four vertices per step (inner feather, inner edge, outer edge, outer feather) form
             // three bands of two triangles.
-            for (int band = 0; band < ShapeBandCount - 1; band++)
+            for (int band = 0; band < RingVerticesPerStep - 1; band++)
             {
                 helper.AddTriangle(previous + band, current + band, current + band + 1);
                 helper.AddTriangle(previous + band, current + band + 1, previous + band + 1);
