@@ -620,7 +620,7 @@ public sealed class RhythmNoteView : MaskableGraphic
             AddVertex(helper, center + axisX * (radiusX * cos) + axisY * (radiusY * sin), tint);
             AddVertex(helper, center + axisX * (radiusX * outerFeather * cos) + axisY * (radiusY * outerFeather * sin), transparent);
             if (step == 0) continue;
-            int previous = start + (step - 1) * 4, current = start + step * 4;
+            int previous = start + (step - 1) * RingVerticesPerStep, current = start + step * RingVerticesPerStep;
             // Four vertices per step (inner feather, inner edge, outer edge, outer feather) form
             // three bands of two triangles.
             for (int band = 0; band < RingVerticesPerStep - 1; band++)
