@@ -30,11 +30,11 @@ public static class RhythmSliderGeometry
     {
         // Passes over the path are held to 1..3 whatever repeats says: 0 repeats give 1 pass, 1
         // gives 2, 5 gives 3.
-        int cycle = Math.Max(1, Math.Min(3, repeats + 1));
+        int cycles = Math.Max(1, Math.Min(3, repeats + 1));
         float bounded = Math.Max(0f, Math.Min(1f, progress));
         // Progress 1 maps to the end of the last pass rather than an index one past it.
-        int index = bounded >= 1f ? cycle - 1 : (int)Math.Floor(bounded * cycle);
-        float local = bounded >= 1f ? 1f : bounded * cycle - index;
+        int index = bounded >= 1f ? cycles - 1 : (int)Math.Floor(bounded * cycles);
+        float local = bounded >= 1f ? 1f : bounded * cycles - index;
         // Odd passes run backwards. Example with 2 passes: progress 0.6 gives index 1, local 0.2,
         // reversed to 0.8.
         if ((index & 1) != 0) local = 1f - local;
@@ -570,9 +570,9 @@ public sealed class RhythmNoteView : MaskableGraphic
         // Without a path the same pass folding is applied to the control-point form; Min keeps the
         // index in range.
         int cycles = Mathf.Max(1, cue.Repeats + 1);
-        float b = Mathf.Clamp01(progress);
-        int index = b >= 1f ? cycles - 1 : Mathf.Min(cycles - 1, Mathf.FloorToInt(b * cycles));
-        float local = b >= 1f ? 1f : b * cycles - index;
+        float bounded = Mathf.Clamp01(progress);
+        int index = bounded >= 1f ? cycles - 1 : Mathf.Min(cycles - 1, Mathf.FloorToInt(bounded * cycles));
+        float local = bounded >= 1f ? 1f : bounded * cycles - index;
         if ((index & 1) != 0) local = 1f - local;
         RhythmPatternMath.Point(cue.X, cue.Y, cue.ControlX, cue.ControlY, cue.EndX, cue.EndY, local, out x, out y);
         return new Vector2(x, y);
