@@ -38,7 +38,7 @@ public sealed class RhythmSliderTrackGraphic : MaskableGraphic
     /// Capacity equals MaximumRepeats, and SetPath clamps repeatCount to it, so indexing below
     /// repeatCount stays in range.
     /// </summary>
-    private readonly bool[] repeatCollected = new bool[32];
+    private readonly bool[] repeatCollected = new bool[MaximumRepeats];
     private Vector2 head;
     private Vector2 control;
     private Vector2 tail;
