@@ -277,7 +277,7 @@ public sealed class RhythmSliderTrackGraphic : MaskableGraphic
         Add(point + normal * innerHalf, currentFill);
         Add(point + normal * outerHalf, currentEdge);
         Add(point + normal * (outerHalf + feather), currentClear);
-        if (mesh.currentVertCount > 7) ConnectSections(currentStart - 7, currentStart);
+        if (mesh.currentVertCount > CrossSectionVertexCount) ConnectSections(currentStart - CrossSectionVertexCount, currentStart);
     }
 
     private Vector2 SamplePath(float progress)
