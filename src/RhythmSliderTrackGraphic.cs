@@ -198,8 +198,7 @@ public sealed class RhythmSliderTrackGraphic : MaskableGraphic
             // totalPathLength is above MinimumSegmentLength here, because BuildPath empties
             // shorter paths.
             float pathProgress = distances[i] / totalPathLength;
-            var sample = points[i];
-            AddPathSection(sample, points[i - 1], points[i + 1], pathProgress, ballPathProgress,
+            AddPathSection(points[i], points[i - 1], points[i + 1], pathProgress, ballPathProgress,
                 forwardTraversal, useRange, totalPathLength,
                 halfWidth, lineColor, fillColor, feather, clear);
         }
@@ -448,8 +447,7 @@ public sealed class RhythmSliderTrackGraphic : MaskableGraphic
             bounds.yMax - point.y / 1080f * bounds.height,
             0f);
         // The Graphic's own color tints every vertex.
-        var combined = vertexColor * color;
-        vertex.color = combined;
+        vertex.color = vertexColor * color;
         mesh.AddVert(vertex);
     }
 
