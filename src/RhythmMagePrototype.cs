@@ -67,9 +67,9 @@ public sealed class RhythmSongChart
             // Legacy notes are rewritten in place as a hit circle at the enemy position (0.5,
             // 0.47). Validation therefore changes the chart it checks, and a chart that passes
             // holds only HitCircle and Slider kinds.
-            if (note.kind == (int)RhythmNoteKind.Legacy)
+            if (note.kind == RhythmNoteKind.Legacy)
             {
-                note.kind = (int)RhythmNoteKind.HitCircle;
+                note.kind = RhythmNoteKind.HitCircle;
                 note.x = 0.5f;
                 note.y = 0.47f;
             }
@@ -82,7 +82,7 @@ public sealed class RhythmSongChart
                 || note.time < previousExclusiveEnd
                 || note.time < 0f
                 || note.time >= duration
-                || (note.kind != (int)RhythmNoteKind.HitCircle && note.kind != (int)RhythmNoteKind.Slider))
+                || (note.kind != RhythmNoteKind.HitCircle && note.kind != RhythmNoteKind.Slider))
             {
                 return false;
             }
@@ -92,7 +92,7 @@ public sealed class RhythmSongChart
                 return false;
             }
 
-            if (note.kind == (int)RhythmNoteKind.Slider)
+            if (note.kind == RhythmNoteKind.Slider)
             {
                 // A slider must end strictly before the chart duration and carry 0 to 2 repeats.
                 // Because repeats defaults to -1, a slider without an explicit value fails here.
@@ -107,7 +107,7 @@ public sealed class RhythmSongChart
 
             // A path is optional. When present, it needs at least two points, all inside the unit
             // square.
-            if (note.kind == (int)RhythmNoteKind.Slider && note.path != null)
+            if (note.kind == RhythmNoteKind.Slider && note.path != null)
             {
                 if (note.path.Length < 2)
                 {
@@ -125,7 +125,7 @@ public sealed class RhythmSongChart
 
             previousSort = note.time;
             // Hit circles end where they start.
-            previousExclusiveEnd = note.time + (note.kind == (int)RhythmNoteKind.Slider ? note.duration : 0f);
+            previousExclusiveEnd = note.time + (note.kind == RhythmNoteKind.Slider ? note.duration : 0f);
         }
 
         previousSort = 0f;
@@ -156,7 +156,7 @@ public sealed class RhythmSongChart
 
                 // A note is rejected if its span reaches the rest start, so even a note ending
                 // exactly at section.start fails.
-                if (note.time + (note.kind == (int)RhythmNoteKind.Slider ? note.duration : 0f) >= section.start)
+                if (note.time + (note.kind == RhythmNoteKind.Slider ? note.duration : 0f) >= section.start)
                 {
                     return false;
                 }
@@ -199,7 +199,7 @@ public sealed class RhythmSongChart
                     {
                         break;
                     }
-                    if (note.time + (note.kind == (int)RhythmNoteKind.Slider ? note.duration : 0f) >= burst.start)
+                    if (note.time + (note.kind == RhythmNoteKind.Slider ? note.duration : 0f) >= burst.start)
                     {
                         return false;
                     }
@@ -235,7 +235,7 @@ public sealed class RhythmChartNote
     public float time;
     public float x = 0.5f;
     public float y = 0.47f;
-    public int kind = (int)RhythmNoteKind.HitCircle;
+    public int kind = RhythmNoteKind.HitCircle;
 
     // Slider geometry and repeat timing.
     public float strength;
@@ -1072,7 +1072,7 @@ public sealed class RhythmMagePrototype : MonoBehaviour
 
         Action<float> alphaSink = returningFromResults
             ? ui.SetResultsTransitionAlpha
-            : (Action<float>)ui.SetPauseControlsTransitionAlpha;
+            : ui.SetPauseControlsTransitionAlpha;
         Vector2 focalPoint = returningFromResults
             ? ui.GetResultsTransitionFocal(out float radiusScale)
             : ui.GetPauseTransitionFocal(out radiusScale);
