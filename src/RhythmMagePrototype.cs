@@ -70,8 +70,8 @@ public sealed class RhythmSongChart
             if (note.kind == RhythmNoteKind.Legacy)
             {
                 note.kind = RhythmNoteKind.HitCircle;
-                note.x = 0.5f;
-                note.y = 0.47f;
+                note.x = RhythmPatternMath.EnemyX;
+                note.y = RhythmPatternMath.EnemyY;
             }
 
             // Times must rise strictly, and a note may not start inside the previous slider.
