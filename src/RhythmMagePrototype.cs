@@ -886,7 +886,7 @@ public sealed class RhythmMagePrototype : MonoBehaviour
         session = new RhythmCombatSession(chart);
         session.Impact = HandleImpact;
         session.SliderCheckpointSucceeded += HandleSliderCheckpoint;
-        float countIn = ui.concertGraphic != null ? 3.6f : CountInSeconds;
+        float countIn = ui.concertGraphic != null ? ResonanceConcertGraphic.IntroDuration : CountInSeconds;
         // Song time zero is set to a future DSP time. The count-in is 3.6 s with a concert graphic
         // and 1.2 s without. With a 1.2 s count-in and dspTime at 100.0, the music starts at 101.2
         // and GetSongTime reads -1.2 at this moment.
