@@ -55,7 +55,7 @@ public sealed class RhythmSongChart
             return false;
         }
 
-        float previousSort = -1f;
+        float previousTime = -1f;
         float previousExclusiveEnd = -1f;
         foreach (RhythmChartNote note in notes)
         {
@@ -78,7 +78,7 @@ public sealed class RhythmSongChart
             // Starting exactly at the slider's end is allowed: a slider at 10.0 s lasting 1.5 s
             // ends at 11.5, so a next note at 11.5 passes and one at 11.4 fails.
             if (!Finite(note.time)
-                || note.time <= previousSort
+                || note.time <= previousTime
                 || note.time < previousExclusiveEnd
                 || note.time < 0f
                 || note.time >= duration
@@ -123,22 +123,22 @@ public sealed class RhythmSongChart
                 }
             }
 
-            previousSort = note.time;
+            previousTime = note.time;
             // Hit circles end where they start.
             previousExclusiveEnd = note.time + (note.kind == RhythmNoteKind.Slider ? note.duration : 0f);
         }
 
-        previousSort = 0f;
+        previousTime = 0f;
         foreach (RhythmChartSection section in sections)
         {
             // Sections must tile the song. The first starts within 0.03 s of 0, each later one
             // within 0.03 s of the previous end, and each must have positive length.
             if (section == null || !Finite(section.start) || !Finite(section.end)
-                || Math.Abs(section.start - previousSort) > 0.03f || section.end <= section.start)
+                || Math.Abs(section.start - previousTime) > 0.03f || section.end <= section.start)
             {
                 return false;
             }
-            previousSort = section.end;
+            previousTime = section.end;
 
             if (!section.rest)
             {
@@ -164,24 +164,24 @@ public sealed class RhythmSongChart
         }
 
         // The last section must end within 0.03 s of the chart duration.
-        if (Math.Abs(previousSort - duration) > 0.03f)
+        if (Math.Abs(previousTime - duration) > 0.03f)
         {
             return false;
         }
 
-        previousSort = -1f;
+        previousTime = -1f;
         if (bursts != null)
         {
             foreach (RhythmChartBurst burst in bursts)
             {
-                // Bursts must be in order and may touch but not overlap. previousSort restarts at
+                // Bursts must be in order and may touch but not overlap. previousTime restarts at
                 // -1, so a burst may begin at 0.
                 if (burst == null || !Finite(burst.start) || !Finite(burst.end)
-                    || burst.start < 0f || burst.start < previousSort || burst.end <= burst.start || burst.end > duration)
+                    || burst.start < 0f || burst.start < previousTime || burst.end <= burst.start || burst.end > duration)
                 {
                     return false;
                 }
-                previousSort = burst.end;
+                previousTime = burst.end;
                 foreach (RhythmChartSection section in sections)
                 {
                     // Strict comparisons let a burst touch a rest section at an edge but not
