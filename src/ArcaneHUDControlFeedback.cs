@@ -11,7 +11,7 @@ public sealed class ArcaneHUDControlFeedback : MonoBehaviour,
     IPointerUpHandler, ISelectHandler, IDeselectHandler, ISubmitHandler
 {
     [SerializeField] Color accentColor = new(0.725f, 0.627f, 1f, 1f);
-    [SerializeField, Range(1f, 1.05f)] float hoverScale = 1.015f;
+    [SerializeField, Range(1f, 1.05f)] float hoverScale = HoverScale;
     [SerializeField] Image accentFrame;
     [SerializeField] Image accentIcon;
     [SerializeField] bool latched;
