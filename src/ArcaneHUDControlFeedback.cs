@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-/// <summary>Quiet selectable-control feedback for the Arcane HUD refit.</summary>
+/// <summary>Quiet selectable-control feedback for the Arcane HUD.</summary>
 [DisallowMultipleComponent]
 [RequireComponent(typeof(Selectable))]
 public sealed class ArcaneHUDControlFeedback : MonoBehaviour,
