@@ -98,7 +98,7 @@ namespace TheHitOrDie
 
         private RhythmChartSection Section { get { return chart.sections[sectionIndex]; } }
         private float JudgedTime { get { return songTime - offsetSeconds; } }
-        private float Accuracy { get { return accuracyPossible > 0f ? accuracyEarned * MaximumWard / accuracyPossible : MaximumWard; } }
+        private float Accuracy { get { return accuracyPossible > 0f ? accuracyEarned * 100f / accuracyPossible : 100f; } }
         private bool CanPlay { get { return !IsFinished && songTime >= 0f && !Section.rest; } }
 
         private RhythmCombatSession.SliderState CurrentSlider
