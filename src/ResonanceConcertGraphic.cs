@@ -110,7 +110,7 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
     private Material ownedMaterial;
     private AudioSource music;
     private RhythmCombatSnapshot latestState;
-    private float energy = SpectrumReducedMotion;
+    private float energy = 0.3f;
     private Ending ending;
     private float endingTime;
     private float clock;
@@ -178,7 +178,7 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
         intro = 0f;
         reaction = feed = reactionAge = feedAge = 0f;
         lastPressTime = -PressInterval;
-        energy = SpectrumReducedMotion;
+        energy = 0.3f;
         pulse = 0f;
         audioEnergy = 0f;
         spectrumTimer = 0f;
@@ -219,7 +219,7 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
         var target = state.IsRest
             ? 0.15f
             : Mathf.Clamp01(0.18f + state.SectionIntensity * 0.34f +
-                            state.Flow * 0.14f + audioEnergy * SpectrumReducedMotion);
+                            state.Flow * 0.14f + audioEnergy * 0.3f);
         // Frame-rate independent easing towards the target. At 60 fps (step ≈ 0.0167) each frame
         // closes about 5% of the remaining gap.
         energy = Mathf.Lerp(energy, target, 1f - Mathf.Exp(-step * 3f));
@@ -633,7 +633,7 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
         bool editorPreview = !Application.isPlaying && previewInEditor;
         sentClock = editorPreview ? Mathf.Max(0f, previewTime) : clock;
         sentEnergy = editorPreview ? Mathf.Clamp01(previewEnergy) : energy;
-        sentPulse = editorPreview ? TrailLength : pulse;
+        sentPulse = editorPreview ? 0.2f : pulse;
         // -1 means no finale. Otherwise the value is seconds into the finale.
         sentFinale = editorPreview
             ? (previewFinale > 0f ? Mathf.Clamp01(previewFinale) * FinaleDuration : -1f)
@@ -803,7 +803,7 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
             bool horizontal = edge < 2;
             int count = horizontal ? HorizontalEdgeBars : VerticalEdgeBars;
             float edgeLength = horizontal ? rect.width : rect.height;
-            float endMargin = Mathf.Min(EdgeCornerMargin * scale, edgeLength * TrailLength);
+            float endMargin = Mathf.Min(EdgeCornerMargin * scale, edgeLength * 0.2f);
             float slot = Mathf.Max(0f, edgeLength - endMargin * 2f) / count;
             Vector2 tangent = horizontal ? Vector2.right : Vector2.up;
             Vector2 inward = edge == 0 ? Vector2.up : edge == 1 ? Vector2.down : edge == 2 ? Vector2.right : Vector2.left;
@@ -869,7 +869,7 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
         float amplitude = spell.Kind == 2 ? 0.52f : 0.18f;
         if (reducedMotion)
         {
-            amplitude *= SpectrumReducedMotion;
+            amplitude *= 0.3f;
         }
         // The curve bows towards the side of the core the projectile started from.
         float side = spell.Start.x < CoreX ? -1f : 1f;
