@@ -98,7 +98,7 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
     /// <summary>
     /// Starts at the same point the projectiles fly towards.
     /// </summary>
-    private Vector2 pressPosition = new Vector2(0.5f, 0.47f);
+    private Vector2 pressPosition = new Vector2(CoreX, CoreY);
     private readonly Spell[] spells = new Spell[SpellCapacity];
     private readonly float[] spectrum = new float[SpectrumSize];
     private readonly float[] spectrumHeights = new float[SpectrumBands];
@@ -212,7 +212,7 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
 
         // Intro ramps linearly over the 3.6 s before the song starts. SongTime -3.6 gives 0, -1.8
         // gives 0.5, and 0 or later stays at 1.
-        intro = Mathf.Clamp01((state.SongTime + 3.6f) / 3.6f);
+        intro = Mathf.Clamp01((state.SongTime + IntroDuration) / IntroDuration);
         clock += step;
         AdvanceReactions(step);
         UpdateSpectrum(step);
