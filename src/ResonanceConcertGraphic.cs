@@ -707,8 +707,8 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
         // The 512 spectrum bins cover 0 to Nyquist, so each bin spans rate/1024. At 48 kHz that is
         // 46.875 Hz.
         float binWidth = sampleRate / (float)(SpectrumSize * 2);
-        float nyquist = Mathf.Min(SpectrumMaximumFrequency, sampleRate * 0.5f);
-        float ratio = Mathf.Max(1f, nyquist / SpectrumMinimumFrequency);
+        float topFrequency = Mathf.Min(SpectrumMaximumFrequency, sampleRate * 0.5f);
+        float ratio = Mathf.Max(1f, topFrequency / SpectrumMinimumFrequency);
         for (int band = 0; band < SpectrumBands; band++)
         {
             // Bands are spaced logarithmically from 45 Hz up to 12 kHz or Nyquist. At 48 kHz each
@@ -774,8 +774,8 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
         bool changed = false;
         for (int i = 0; i < SpectrumBands; i++)
         {
-            float numeric = 0.5f + 0.5f * Mathf.Sin(i * FallbackBandFrequency);
-            float fallback = restScale * beat * Mathf.Lerp(0.22f, 0.65f, numeric);
+            float wave = 0.5f + 0.5f * Mathf.Sin(i * FallbackBandFrequency);
+            float fallback = restScale * beat * Mathf.Lerp(0.22f, 0.65f, wave);
             // The beat-driven fallback keeps the bars moving when there is no audible music.
             float target = Mathf.Max(playing ? spectrumTargets[i] : 0f, fallback);
             // Bars rise quickly (rate 22) and fall slowly (rate 5).
@@ -796,7 +796,7 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
     {
         float scale = Mathf.Max(MinimumDimension, rect.height) / ArtboardHeight;
         bool editorPreview = !Application.isPlaying;
-        float enabled = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(sentIntro * 4f)) * (1f - sentFailure);
+        float visibility = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(sentIntro * 4f)) * (1f - sentFailure);
         float motion = reducedMotion ? SpectrumReducedMotion : 1f;
         for (int edge = 0; edge < 4; edge++)
         {
@@ -815,19 +815,19 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
             {
                 float placeT = (bar + 0.5f) / count;
                 float mirror = 1f - Mathf.Abs(placeT * 2f - 1f);
-                int leftBand = Mathf.Min(SpectrumBands - 1, Mathf.FloorToInt(mirror * SpectrumBands));
+                int band = Mathf.Min(SpectrumBands - 1, Mathf.FloorToInt(mirror * SpectrumBands));
                 float value = editorPreview
                     ? Mathf.Clamp01((0.28f + 0.5f * (0.5f + 0.5f * Mathf.Sin(
-                      leftBand * PreviewBandFrequency + previewTime))) *
+                      band * PreviewBandFrequency + previewTime))) *
                       (0.5f + previewEnergy))
-                    : spectrumHeights[leftBand];
+                    : spectrumHeights[band];
                 value *= motion;
                 float barHeight = Mathf.Lerp(MinimumBarHeight, MaximumBarHeight, value) * scale;
                 Vector2 barTangent = tangent * Mathf.Min(EdgeBarWidth * scale, slot * 0.65f) * 0.5f;
                 Vector2 start = origin + tangent * (endMargin + (bar + 0.5f) * slot) + inward * (EdgeInset * scale);
                 Vector2 end = start + inward * barHeight;
                 Color tint = Color.Lerp(VioletSpell, CyanSpell, mirror) * color;
-                tint.a *= enabled * Mathf.Lerp(0.28f, 0.65f, value) * (reducedMotion ? 0.65f : 1f);
+                tint.a *= visibility * Mathf.Lerp(0.28f, 0.65f, value) * (reducedMotion ? 0.65f : 1f);
                 AddQuad(helper, start - barTangent, end - barTangent, end + barTangent, start + barTangent,
                     tint, new Vector4(SpectrumEffectChannel, 1f, 0f, 0f), false);
             }
