@@ -531,7 +531,7 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
                 position + new Vector2(-haloRadius, haloRadius),
                 position + new Vector2(haloRadius, haloRadius),
                 position + new Vector2(haloRadius, -haloRadius), halo,
-                new Vector4(2f, visibility, spell.Kind == 2 ? 4f : 5f, 0f), false);
+                effect, false);
 
             Color bright = Color.Lerp(spellColor, Color.white, 0.28f);
             AddQuad(helper, position + new Vector2(-radius, -radius),
