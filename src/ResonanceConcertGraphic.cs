@@ -911,10 +911,10 @@ public sealed class ResonanceConcertGraphic : MaskableGraphic
         vertex.uv0 = trail ? new Vector4(0f, -1f, 0f, 0f) : new Vector4(0f, 0f, 0f, 0f);
         helper.AddVert(vertex);
         vertex.position = b;
-        vertex.uv0 = trail ? new Vector4(0f, 1f, 0f, 0f) : new Vector4(0f, 1f, 0f, 0f);
+        vertex.uv0 = new Vector4(0f, 1f, 0f, 0f);
         helper.AddVert(vertex);
         vertex.position = c;
-        vertex.uv0 = trail ? new Vector4(1f, 1f, 0f, 0f) : new Vector4(1f, 1f, 0f, 0f);
+        vertex.uv0 = new Vector4(1f, 1f, 0f, 0f);
         helper.AddVert(vertex);
         vertex.position = d;
         vertex.uv0 = trail ? new Vector4(1f, -1f, 0f, 0f) : new Vector4(1f, 0f, 0f, 0f);
