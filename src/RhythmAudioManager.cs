@@ -73,7 +73,7 @@ public sealed class RhythmAudioManager : MonoBehaviour
     private static AudioClip[] mainMenuClipAssignments;
 
     [Header("Volume — gameplay music scheduling is untouched")]
-    [Range(0f, 1f)] public float masterVolume = DefaultEffectsVolume;
+    [Range(0f, 1f)] public float masterVolume = 1f;
     [Range(0f, 1f)] public float musicVolume = DefaultMusicVolume;
     [Range(0f, 1f)] public float sfxVolume = DefaultEffectsVolume;
     [Range(0f, 1f)] public float uiVolume = DefaultUIVolume;
