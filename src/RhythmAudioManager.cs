@@ -673,20 +673,20 @@ public sealed class RhythmAudioManager : MonoBehaviour
 
     private void ApplyVolumes()
     {
-        float menuMusicVolume = Mathf.Clamp01(masterVolume * musicVolume);
+        float music = Mathf.Clamp01(masterVolume * musicVolume);
         // During a run both music sources drop to 72 percent. With master 1 and music 0.72 that
         // gives about 0.52.
-        if (runActive) menuMusicVolume *= GameplayMusicDuck; // foreground SFX owns the mix
+        if (runActive) music *= GameplayMusicDuck; // foreground SFX owns the mix
         if (defeatAudioActive)
-            menuMusicVolume *= Mathf.Pow(1f - Mathf.Clamp01(defeatAudioAge /
+            music *= Mathf.Pow(1f - Mathf.Clamp01(defeatAudioAge /
                 DefeatAudioFadeDuration), 1.15f);
         // The 1.8 effect gain is clamped to 1. It only raises effects while master times sfx is
         // below about 0.56, for example 0.5 becomes 0.9.
         float sfx = Mathf.Clamp01(masterVolume * sfxVolume * GameplayEffectGain), slider = Mathf.Clamp01(masterVolume * sfxVolume * SliderTrackingGain), ui = Mathf.Clamp01(masterVolume * uiVolume);
         // The menu track alone also takes the transition and preview gains. Either gain at zero
         // silences it.
-        if (menuMusicSource != null) menuMusicSource.volume = menuMusicVolume * transitionMenuGain * menuTrackPreviewGain;
-        if (gameplayMusicSource != null) gameplayMusicSource.volume = menuMusicVolume;
+        if (menuMusicSource != null) menuMusicSource.volume = music * transitionMenuGain * menuTrackPreviewGain;
+        if (gameplayMusicSource != null) gameplayMusicSource.volume = music;
         if (sliderTrackingSource != null) sliderTrackingSource.volume = slider;
         foreach (var voice in effectsVoices) if (voice != null) voice.volume = sfx;
         foreach (var voice in uiVoices) if (voice != null) voice.volume = ui;
