@@ -101,7 +101,7 @@ namespace TheHitOrDie
         private float Accuracy { get { return accuracyPossible > 0f ? accuracyEarned * 100f / accuracyPossible : 100f; } }
         private bool CanPlay { get { return !IsFinished && songTime >= 0f && !Section.rest; } }
 
-        private RhythmCombatSession.SliderState CurrentSlider
+        private SliderState CurrentSlider
         {
             // Null both for circle notes and once all notes are consumed.
             get { return noteIndex < sliders.Length ? sliders[noteIndex] : null; }
@@ -111,7 +111,7 @@ namespace TheHitOrDie
         {
             get
             {
-                RhythmCombatSession.SliderState state = CurrentSlider;
+                SliderState state = CurrentSlider;
                 if (state == null)
                     return false;
                 RhythmChartNote note = chart.notes[noteIndex];
@@ -122,7 +122,7 @@ namespace TheHitOrDie
         }
 
         private readonly RhythmSongChart chart;
-        private readonly RhythmCombatSession.SliderState[] sliders;
+        private readonly SliderState[] sliders;
         private readonly float drainStart;
         private readonly float drainEnd;
         private readonly float healthDrainPerSecond;
@@ -149,7 +149,7 @@ namespace TheHitOrDie
             // read note.duration as normalized here.
             ConstrainCueVisualsToArtboard(chart);
             NormalizeSliderSpeeds(chart);
-            sliders = new RhythmCombatSession.SliderState[chart.notes.Length];
+            sliders = new SliderState[chart.notes.Length];
             drainStart = chart.notes[0].time;
             RhythmChartNote end = chart.notes[chart.notes.Length - 1];
             // Drain ends with the last note, including the length of a final slider.
@@ -163,7 +163,7 @@ namespace TheHitOrDie
                     recoveryPool += PerfectRecovery;
                     continue;
                 }
-                RhythmCombatSession.SliderState state = CreateSliderState(note);
+                SliderState state = CreateSliderState(note);
                 sliders[index] = state;
                 recoveryPool += (state.TickProgress.Length + state.RepeatProgress.Length + 2) * SliderPartRecovery;
             }
@@ -196,8 +196,8 @@ namespace TheHitOrDie
             {
                 if (note.kind != RhythmNoteKind.Slider || note.path == null || note.path.Length < 2)
                 {
-                    note.x = Clamp(note.x, RhythmCombatSession.MinimumCueX, RhythmCombatSession.MaximumCueX);
-                    note.y = Clamp(note.y, RhythmCombatSession.MinimumCueY, RhythmCombatSession.MaximumCueY);
+                    note.x = Clamp(note.x, MinimumCueX, MaximumCueX);
+                    note.y = Clamp(note.y, MinimumCueY, MaximumCueY);
                     continue;
                 }
                 // Bounds are taken over the points returned by RhythmSliderGeometry.GetPath. The
@@ -215,8 +215,8 @@ namespace TheHitOrDie
                     minY = Math.Min(minY, point.y);
                     maxY = Math.Max(maxY, point.y);
                 }
-                float shiftX = SafeRangeShift(minX, maxX, RhythmCombatSession.MinimumCueX, RhythmCombatSession.MaximumCueX);
-                float shiftY = SafeRangeShift(minY, maxY, RhythmCombatSession.MinimumCueY, RhythmCombatSession.MaximumCueY);
+                float shiftX = SafeRangeShift(minX, maxX, MinimumCueX, MaximumCueX);
+                float shiftY = SafeRangeShift(minY, maxY, MinimumCueY, MaximumCueY);
                 // Shifts within TimingTolerance are treated as none, leaving the note untouched.
                 if (Math.Abs(shiftX) <= TimingTolerance && Math.Abs(shiftY) <= TimingTolerance)
                     continue;
@@ -249,11 +249,11 @@ namespace TheHitOrDie
         private static void NormalizeSliderSpeeds(RhythmSongChart songChart)
         {
             if (!string.Equals(songChart.title, "Break The Line", StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(songChart.title, RhythmCombatSession.EasierSongTitle, StringComparison.OrdinalIgnoreCase))
+                !string.Equals(songChart.title, EasierSongTitle, StringComparison.OrdinalIgnoreCase))
                 return;
-            float targetSpeed = string.Equals(songChart.title, RhythmCombatSession.EasierSongTitle, StringComparison.OrdinalIgnoreCase)
-                ? RhythmCombatSession.EasierSongSliderSpeedPixelsPerSecond
-                : RhythmCombatSession.DefaultSliderSpeedPixelsPerSecond;
+            float targetSpeed = string.Equals(songChart.title, EasierSongTitle, StringComparison.OrdinalIgnoreCase)
+                ? EasierSongSliderSpeedPixelsPerSecond
+                : DefaultSliderSpeedPixelsPerSecond;
             foreach (RhythmChartNote note in songChart.notes)
             {
                 if (note.kind != RhythmNoteKind.Slider || note.path == null || note.path.Length < 2)
@@ -276,7 +276,7 @@ namespace TheHitOrDie
 
         private static void EnsureCookieClearance(RhythmSongChart songChart)
         {
-            if (songChart.title != "Break The Line" && songChart.title != RhythmCombatSession.EasierSongTitle)
+            if (songChart.title != "Break The Line" && songChart.title != EasierSongTitle)
                 return;
             float[] recentX = new float[2];
             float[] recentY = new float[2];
@@ -536,7 +536,7 @@ namespace TheHitOrDie
                 return;
             if (note.kind == RhythmNoteKind.Slider)
             {
-                RhythmCombatSession.SliderState state = sliders[noteIndex];
+                SliderState state = sliders[noteIndex];
                 // A slider head is judged once; further presses during the slider do nothing.
                 if (state.HeadJudged)
                     return;
@@ -607,7 +607,7 @@ namespace TheHitOrDie
             target.SectionIntensity = Section.intensity;
             target.PointerX = pointerX;
             target.PointerY = pointerY;
-            RhythmCombatSession.SliderState currentSlider = CurrentSlider;
+            SliderState currentSlider = CurrentSlider;
             target.SliderActive = currentSlider != null && SliderActive;
             target.SliderTracking = target.SliderActive && currentSlider.Tracking;
             target.SliderProgress = target.SliderActive ? Progress(chart.notes[noteIndex], JudgedTime) : 0f;
@@ -634,7 +634,7 @@ namespace TheHitOrDie
                     if (note.time - songTime > ApproachSeconds) continue;
                     RhythmCueView cue = cuePool[count];
                     Target(note, out cue.X, out cue.Y);
-                    RhythmCombatSession.SliderState state = sliders[index];
+                    SliderState state = sliders[index];
                     cue.Id = index + 1; cue.Kind = note.kind; cue.RuneShape = note.runeShape; cue.Sequence = note.sequence;
                     cue.Phrase = note.phrase; cue.Repeats = note.kind == RhythmNoteKind.Slider ? note.repeats : 0;
                     cue.Path = note.path; cue.ControlX = note.controlX; cue.ControlY = note.controlY;
@@ -669,7 +669,7 @@ namespace TheHitOrDie
             target.Cues = cueArrays[count];
         }
 
-        private bool AdvanceSlider(RhythmChartNote note, RhythmCombatSession.SliderState slider, float previousTime, float now)
+        private bool AdvanceSlider(RhythmChartNote note, SliderState slider, float previousTime, float now)
         {
             if (now < note.time) return false;
             // If the head was not pressed within the Ew window, it is judged a miss here, which
@@ -727,7 +727,7 @@ namespace TheHitOrDie
             }
         }
 
-        private void ResolveSliderHead(RhythmChartNote note, RhythmCombatSession.SliderState slider, int grade, float error)
+        private void ResolveSliderHead(RhythmChartNote note, SliderState slider, int grade, float error)
         {
             slider.HeadJudged = true;
             slider.HeadHit = grade > 0;
@@ -742,7 +742,7 @@ namespace TheHitOrDie
                 FailSliderPart(slider, SliderWardDamage, x, y);
         }
 
-        private void ResolveSliderCheckpoint(RhythmChartNote note, RhythmCombatSession.SliderState slider, RhythmSliderCheckpointKind kind, int index, float progress, float timestamp, float previousTime, float now)
+        private void ResolveSliderCheckpoint(RhythmChartNote note, SliderState slider, RhythmSliderCheckpointKind kind, int index, float progress, float timestamp, float previousTime, float now)
         {
             bool hit = Checkpoint(note, slider, progress, timestamp, previousTime, now);
             float x, y; Point(note, progress, out x, out y);
@@ -762,7 +762,7 @@ namespace TheHitOrDie
                 FailSliderPart(slider, kind == RhythmSliderCheckpointKind.Tail ? MissWardDamage : SliderWardDamage, x, y);
         }
 
-        private bool Checkpoint(RhythmChartNote note, RhythmCombatSession.SliderState slider, float progress, float timestamp, float previousTime, float now)
+        private bool Checkpoint(RhythmChartNote note, SliderState slider, float progress, float timestamp, float previousTime, float now)
         {
             float sampleWindow = now - previousTime;
             // A checkpoint is collected only if all of these hold: the pointer was held and inside
@@ -786,14 +786,14 @@ namespace TheHitOrDie
             return hit;
         }
 
-        private void UpdateTracking(RhythmChartNote note, RhythmCombatSession.SliderState slider, float progress, float x, float y, bool held)
+        private void UpdateTracking(RhythmChartNote note, SliderState slider, float progress, float x, float y, bool held)
         {
             float targetX, targetY; Point(note, progress, out targetX, out targetY);
             float keepRadius = slider.Tracking ? 240.18932f : 100.07888f;
             slider.Tracking = held && pointerInside && RhythmPatternMath.Near(x, y, targetX, targetY, keepRadius);
         }
 
-        private void FailSliderPart(RhythmCombatSession.SliderState slider, float damage, float x, float y)
+        private void FailSliderPart(SliderState slider, float damage, float x, float y)
         {
             // slidersBroken counts each slider once, while sliderBreaks counts every failed part,
             // so one slider can add several.
@@ -890,7 +890,7 @@ namespace TheHitOrDie
                     ResolveCircle(note, 0, JudgedTime - note.time);
                     continue;
                 }
-                RhythmCombatSession.SliderState state = sliders[noteIndex];
+                SliderState state = sliders[noteIndex];
                 if (!state.HeadJudged) ResolveSliderHead(note, state, 0, JudgedTime - note.time);
                 if (IsFinished) return;
                 // Leftover ticks, repeats and the tail are each recorded as a miss and fail the
@@ -929,7 +929,7 @@ namespace TheHitOrDie
             };
         }
 
-        private RhythmCombatSession.SliderState CreateSliderState(RhythmChartNote note)
+        private SliderState CreateSliderState(RhythmChartNote note)
         {
             // Tick spacing comes from the tempo: 120 bpm with a tick rate of 2 gives 60 / 120 / 2
             // = 0.25 s. Ticks stop before the tail, skip any that fall on a repeat point, and are
@@ -951,7 +951,7 @@ namespace TheHitOrDie
             Array.Resize(ref ticks, usable);
             float[] repeats = new float[note.repeats];
             for (int index = 0; index < repeats.Length; index++) repeats[index] = (index + 1f) / spans;
-            return new RhythmCombatSession.SliderState { TickProgress = ticks, TickCollected = new bool[usable], TickJudged = new bool[usable], RepeatProgress = repeats, RepeatCollected = new bool[repeats.Length], RepeatJudged = new bool[repeats.Length] };
+            return new SliderState { TickProgress = ticks, TickCollected = new bool[usable], TickJudged = new bool[usable], RepeatProgress = repeats, RepeatCollected = new bool[repeats.Length], RepeatJudged = new bool[repeats.Length] };
         }
 
         private static void Target(RhythmChartNote note, out float x, out float y) { if (note.kind == RhythmNoteKind.Slider) Point(note, 0f, out x, out y); else { x = note.x; y = note.y; } }
